@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace ROLPAGOS360.Views;
+
+public partial class EmpresasView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML. The view has no logic of its own here.
+    /// </summary>
+    public EmpresasView()
+    {
+        InitializeComponent();
+    }
+}
