@@ -573,8 +573,10 @@ VALUES('EMPRESA 1','EMPRESA 1','','',1);";
             {
                 using var cn = GetConnection();
                 cn.Open();
-                // Called first so that AppSettings exists before the write.
+                // Called first so that AppSettings exists before the write. It reads the stored
+                // id back into EmpresaActualId, so the new id is set again after it.
                 EnsureMultiEmpresa(cn);
+                EmpresaActualId = val;
                 WriteSetting(cn, "EmpresaActualId", val.ToString());
             }
             catch { }

@@ -1,10 +1,8 @@
 using ClosedXML.Excel;
-using HtmlRenderer.PdfSharp;
 using Microsoft.Data.Sqlite;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.AcroForms;
-using ROLPAGOS360.Helpers;
 using ROLPAGOS360.Models;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using ClosedXML.Excel;
-using HtmlRenderer.PdfSharp;
 using Microsoft.Data.Sqlite;
 using PdfSharp.Pdf;
 using ROLPAGOS360.Models;

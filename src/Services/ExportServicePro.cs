@@ -98,10 +98,10 @@ namespace ROLPAGOS360.Services
             var gfx = PdfSharp.Drawing.XGraphics.FromPdfPage(page);
 
             // Tamaño normal/elegante, no microscópico
-            var fontTitle = new PdfSharp.Drawing.XFont("Arial", 14, PdfSharp.Drawing.XFontStyle.Bold);
-            var fontBold = new PdfSharp.Drawing.XFont("Arial", 9, PdfSharp.Drawing.XFontStyle.Bold);
-            var font = new PdfSharp.Drawing.XFont("Arial", 9, PdfSharp.Drawing.XFontStyle.Regular);
-            var fontSmall = new PdfSharp.Drawing.XFont("Arial", 8, PdfSharp.Drawing.XFontStyle.Regular);
+            var fontTitle = new PdfSharp.Drawing.XFont("Arial", 14, PdfSharp.Drawing.XFontStyleEx.Bold);
+            var fontBold = new PdfSharp.Drawing.XFont("Arial", 9, PdfSharp.Drawing.XFontStyleEx.Bold);
+            var font = new PdfSharp.Drawing.XFont("Arial", 9, PdfSharp.Drawing.XFontStyleEx.Regular);
+            var fontSmall = new PdfSharp.Drawing.XFont("Arial", 8, PdfSharp.Drawing.XFontStyleEx.Regular);
 
             // All positions are in PDF points (1/72 inch). A4 is about 595 points wide, so
             // contentWidth is about 595 - 76 = 519.

@@ -29,9 +29,9 @@ namespace ROLPAGOS360.Tools
             };
 
             string clave = GeneradorLicenciaService.GenerarClave(
-                companyName: "CLIENTE PRUEBA",
-                permanent: true,
-                modules: modulos
+                empresa: "CLIENTE PRUEBA",
+                permanente: true,
+                modulos: modulos
             );
 
             Console.WriteLine("====================================");

@@ -117,7 +117,7 @@ namespace ROLPAGOS360.ViewModels
             {
                 // IMPORTANTE: crear empresa + base (rubros + cuentas) sin empleados
                 // Base tomada de la EMPRESA 1 / Default (Id = 1)
-                var newId = Db.CrearEmpresaConBase(emp, baseEmpresaId: 1);
+                var newId = Db.CrearEmpresaConBase(emp, empresaBaseId: 1);
 
                 // Limpia campos
                 RazonSocialNueva = "";

@@ -1,6 +1,5 @@
 using ROLPAGOS360.Data;
 using ROLPAGOS360.Models;
-using ROLPAGOS360.Services;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

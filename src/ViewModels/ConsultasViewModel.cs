@@ -1,0 +1,6 @@
+namespace ROLPAGOS360.ViewModels
+{
+    public class ConsultasViewModel : BaseViewModel
+    {
+    }
+}
