@@ -115,6 +115,7 @@ namespace ROLPAGOS360.ViewModels
 
         public ICommand GenerarAsientosProvisionesCommand { get; }
         public ICommand GuardarSbuCommand { get; }
+        public ICommand CargarCommand { get; }
 
         public ProvisionesViewModel()
         {
@@ -131,10 +132,11 @@ namespace ROLPAGOS360.ViewModels
 
             CargarSbuConfigurado();
 
-            // Both commands depend on state that CommandManager does not track, which is why the
+            // The commands depend on state that CommandManager does not track, which is why the
             // setters and loaders call InvalidateRequerySuggested.
             GenerarAsientosProvisionesCommand = new RelayCommand(_ => GenerarAsientosAmbos(), _ => PuedeGenerar());
             GuardarSbuCommand = new RelayCommand(_ => GuardarSbuConfigurado(), _ => Anio > 0 && SBU > 0);
+            CargarCommand = new RelayCommand(_ => Cargar(), _ => PuedeGenerar());
 
             // Importante: pantalla vacía al abrir
             LimpiarResultados();
