@@ -50,10 +50,9 @@ namespace ROLPAGOS360.ViewModels
                 Departamento = _empleadoSeleccionado.Departamento;
                 Cargo = _empleadoSeleccionado.Cargo;
                 Correo = _empleadoSeleccionado.Correo;
-                // Invariant culture keeps a dot decimal separator; TryParseDecimal tries the
-                // current culture first, so with a comma-decimal culture a value like 450.5 may be
-                // read differently.
-                SueldoTexto = _empleadoSeleccionado.Sueldo.ToString(CultureInfo.InvariantCulture);
+                // Shown in the current culture, the first one TryParseDecimal tries, so an
+                // untouched value like 450.5 reads back the same.
+                SueldoTexto = _empleadoSeleccionado.Sueldo.ToString(CultureInfo.CurrentCulture);
                 FechaIngreso = _empleadoSeleccionado.FechaIngreso;
                 CargasFamiliares = _empleadoSeleccionado.CargasFamiliares;
                 // Accumulation shows only when neither monthly flag equals 1; either one at 1

@@ -183,6 +183,12 @@ namespace ROLPAGOS360.ViewModels
             });
             _calcImpRentaVM.OnGuardarRubroImpuestoRenta = (empleado, anio, valorRetencionMensual) =>
                 EjecutarSeguro(() => _rolVM.GuardarImpuestoRentaEnRol(empleado, anio, valorRetencionMensual));
+            Db.IndividualRequest += (cedula, periodo) => EjecutarSeguro(() =>
+            {
+                MostrarIndividuales();
+                _individualesVM.SetContext(cedula, periodo);
+            });
+            _empleadosVM.RegresarRequested += () => EjecutarSeguro(MostrarDashboard);
 
 
             try

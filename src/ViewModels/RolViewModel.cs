@@ -398,8 +398,8 @@ namespace ROLPAGOS360.ViewModels
             bool isrYaEscrito = false;
             bool seguroYaEscrito = false;
 
-            // Monthly loan discount per loan type, keyed by the name that follows the "PRESTAMOS "
-            // prefix.
+            // Monthly loan discount per loan type, keyed QUIROGRAFARIO, HIPOTECARIO, EMPRESA or
+            // OTROS.
             var presPorTipo = Db.GetDescuentoPrestamosMensualPorTipo(cedula, Periodo);
 
             // Controlar que no se repitan las horas extras
@@ -418,9 +418,9 @@ namespace ROLPAGOS360.ViewModels
                 }
                 else if (EsRubroPrestamo(nombre))
                 {
-                    // Drops the prefix to get the lookup key, e.g. "PRESTAMOS QUIROGRAFARIOS"
-                    // becomes "QUIROGRAFARIOS". A type with no entry counts as 0.
-                    var shortName = norm.Substring("PRESTAMOS ".Length).Trim();
+                    // Canonical name without the prefix is the lookup key, e.g. "PRESTAMOS
+                    // QUIROGRAFARIOS" becomes "QUIROGRAFARIO". A type with no entry counts as 0.
+                    var shortName = Db.CanonPrestamoRubro(norm).Substring("PRESTAMOS ".Length).Trim();
                     if (!presPorTipo.TryGetValue(shortName, out val)) val = 0;
                     val = Math.Round(val, 2);
 
@@ -471,9 +471,10 @@ namespace ROLPAGOS360.ViewModels
                     if (isrYaEscrito) continue;
                     isrYaEscrito = true;
 
-                    // A stored income-tax amount takes priority over the item formula. This keeps
-                    // the value written by GuardarImpuestoRentaEnRol when the rows are rebuilt.
-                    val = enBd.TryGetValue(norm, out var ex)
+                    // A stored income-tax amount, always kept as "IMP. RENTA", takes priority over
+                    // the item formula. This keeps the value written by GuardarImpuestoRentaEnRol
+                    // when the rows are rebuilt.
+                    val = enBd.TryGetValue(K("IMP. RENTA"), out var ex)
                           ? ex
                           : (r.EsPorcentaje ? emp.Sueldo * (r.Valor / 100m) : r.Valor);
                 }

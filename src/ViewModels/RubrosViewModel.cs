@@ -36,9 +36,9 @@ namespace ROLPAGOS360.ViewModels
                     // Type is normalised to upper case and trimmed so it matches an entry in
                     // Tipos; a null type falls back to INGRESO.
                     Tipo = (_rubroSeleccionado.Tipo ?? "INGRESO").Trim().ToUpper();
-                    // Invariant culture gives a dot decimal separator, which the invariant
-                    // fallback in Guardar can always parse back.
-                    ValorTexto = _rubroSeleccionado.Valor.ToString(CultureInfo.InvariantCulture);
+                    // Shown in the current culture, the first one Guardar tries, so an untouched
+                    // value like 9.45 parses back the same.
+                    ValorTexto = _rubroSeleccionado.Valor.ToString(CultureInfo.CurrentCulture);
                     EsPorcentaje = _rubroSeleccionado.EsPorcentaje;
                     EsVariable = _rubroSeleccionado.EsVariable;
 
