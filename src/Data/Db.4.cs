@@ -380,7 +380,7 @@ VALUES($emp, $anio, $c, $n);";
                 gastosPersonalesComputado = limiteGastosPersonales;
 
             // If the contribution plus expenses exceed the annual salary, the base is floored at
-            // 0. That base then lands in the lowest bracket, or in an earlier open-ended one.
+            // 0. That base then lands in the lowest bracket, or in none if it starts above 0.
             decimal baseImponible = totalAnual - aporteIess - gastosPersonalesComputado;
             if (baseImponible < 0) baseImponible = 0;
 
@@ -411,6 +411,10 @@ VALUES($emp, $anio, $c, $n);";
             // bracket.
             if (tramoSel == null && tramos.Count > 0)
                 tramoSel = System.Linq.Enumerable.Last(tramos);
+
+            // A base below the lowest FraccionBasica is in no bracket and pays no tax.
+            if (tramos.Count > 0 && baseImponible < tramos[0].FraccionBasica)
+                tramoSel = null;
 
             decimal impuestoCausado = 0m;
             string tramoUsado = "";

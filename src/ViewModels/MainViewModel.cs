@@ -183,6 +183,7 @@ namespace ROLPAGOS360.ViewModels
             });
             _calcImpRentaVM.OnGuardarRubroImpuestoRenta = (empleado, anio, valorRetencionMensual) =>
                 EjecutarSeguro(() => _rolVM.GuardarImpuestoRentaEnRol(empleado, anio, valorRetencionMensual));
+            _gastosVM.OnRegresar = () => EjecutarSeguro(MostrarDashboard);
 
 
             try
