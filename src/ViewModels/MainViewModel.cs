@@ -189,6 +189,7 @@ namespace ROLPAGOS360.ViewModels
                 _individualesVM.SetContext(cedula, periodo);
             });
             _empleadosVM.RegresarRequested += () => EjecutarSeguro(MostrarDashboard);
+            _gastosVM.OnRegresar = () => EjecutarSeguro(MostrarDashboard);
 
 
             try
