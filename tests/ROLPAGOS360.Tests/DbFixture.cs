@@ -11,9 +11,11 @@ public sealed class DbFixture
     public DbFixture()
     {
         var home = Path.Combine(Path.GetTempPath(), "rolpagos360-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(home);
+        var datos = Path.Combine(home, ".local", "share");
+        // GetFolderPath answers "" for a folder that does not exist yet.
+        Directory.CreateDirectory(datos);
         Environment.SetEnvironmentVariable("HOME", home);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", datos);
 
         try
         {
