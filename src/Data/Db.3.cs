@@ -442,7 +442,12 @@ ON CONFLICT(EmpresaId, Anio, CodigoTrabajador) DO UPDATE SET
             if (pct == 50)
             {
                 foreach (var h in lista)
-                    horasTotales += h.HorasTotales;
+                    horasTotales += h.HorasSuplementarias;
+            }
+            else if (pct == 100)
+            {
+                foreach (var h in lista)
+                    horasTotales += h.HorasExtraordinarias;
             }
 
             decimal factor = pct switch
