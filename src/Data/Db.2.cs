@@ -328,6 +328,7 @@ CREATE TABLE IF NOT EXISTS AsientosContables (
             try { EnsureGastosPersonalesTable(); } catch { }
             try { EnsureImpuestoRentaTables(); } catch { }
             try { EnsureRdepManualTables(); } catch { }
+            try { EnsureConfigContableEmpresa(cn, EmpresaActualId <= 0 ? 1 : EmpresaActualId); } catch { }
 
             // Carga en memoria
             RefreshEmpleados();

@@ -322,8 +322,8 @@ WHERE Periodo = $periodo
         /// <summary>
         /// Rebuilds the ROL entry for one period and company: wage expense debit, net pay credit,
         /// one credit per deduction rubro, then the employer contribution as a debit and credit
-        /// pair. It throws when there are no details, when deductions exceed income, when no
-        /// company config exists, or when the totals do not balance.
+        /// pair. It throws when there are no details, when deductions exceed income, or when the
+        /// totals do not balance.
         /// </summary>
         public static void GenerarAsientosRol(string periodo)
         {
@@ -412,13 +412,10 @@ WHERE Periodo = $p
             string fecha = new DateTime(year, month, DateTime.DaysInMonth(year, month))
                 .ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-            // Config is required even though every account has a fallback, because a missing row
-            // throws instead of using defaults.
+            // A company without a config row gets one with blank accounts, so every account below
+            // takes its fallback.
+            EnsureConfigContableEmpresa(cn, empresaId);
             var cfg = GetConfigContableEmpresa(cn, empresaId);
-            if (cfg == null)
-            {
-                throw new Exception($"No existe ConfigContableEmpresa para EmpresaId={empresaId}");
-            }
 
             // ============================================================
             // ASIENTO PARCIAL ROL
@@ -807,6 +804,29 @@ VALUES
                    n.Contains("NO CONFIGURADA");
         }
 
+        /// <summary>
+        /// Creates ConfigContableEmpresa (the columns of ConfigContableEmpresaRow) and gives the
+        /// company a row with blank accounts when it has none.
+        /// </summary>
+        private static void EnsureConfigContableEmpresa(SqliteConnection cn, int empresaId)
+        {
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = @"
+CREATE TABLE IF NOT EXISTS ConfigContableEmpresa (
+  EmpresaId INTEGER PRIMARY KEY,
+  CuentaSueldosPorPagar TEXT NOT NULL DEFAULT '',
+  NombreSueldosPorPagar TEXT NOT NULL DEFAULT '',
+  CuentaGastoAportePatronal TEXT NOT NULL DEFAULT '',
+  NombreGastoAportePatronal TEXT NOT NULL DEFAULT '',
+  CuentaAportePatronalPorPagar TEXT NOT NULL DEFAULT '',
+  NombreAportePatronalPorPagar TEXT NOT NULL DEFAULT ''
+);
+INSERT OR IGNORE INTO ConfigContableEmpresa (EmpresaId) VALUES ($emp);
+";
+            cmd.Parameters.AddWithValue("$emp", empresaId);
+            cmd.ExecuteNonQuery();
+        }
+
         private static ConfigContableEmpresaRow GetConfigContableEmpresa(SqliteConnection cn, int empresaId)
         {
             using var cmd = cn.CreateCommand();
@@ -827,8 +847,7 @@ LIMIT 1;
             cmd.Parameters.AddWithValue("$emp", empresaId);
 
             using var r = cmd.ExecuteReader();
-            // Returns null when the company has no config row; the caller turns that into an
-            // exception.
+            // Returns null when the company has no config row.
             if (!r.Read()) return null;
 
             return new ConfigContableEmpresaRow

@@ -80,6 +80,9 @@ namespace ROLPAGOS360.Services
             // called on every export, and registering the same provider more than once is
             // accepted.
             System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            // PDFsharp 6 resolves "Arial" from the Windows fonts only when told to; setting the same
+            // value again on a later export is accepted.
+            PdfSharp.Fonts.GlobalFontSettings.UseWindowsFontsUnderWindows = true;
 
             string pdfPath = Path.ChangeExtension(path, ".pdf");
             Directory.CreateDirectory(Path.GetDirectoryName(pdfPath)!);
@@ -221,7 +224,7 @@ namespace ROLPAGOS360.Services
             string cedula = GetProp(emp, "Cedula", "Identificacion", "Ruc");
             string departamento = GetProp(emp, "Departamento", "Departam", "Area");
             string cargo = GetProp(emp, "Cargo", "Puesto");
-            string codigo = GetProp(emp, "CodigoEmpleado", "CodEmpleado", "CodEmpl", "Codigo", "IdEmpleado", "Id");
+            string codigo = GetProp(emp, "CodigoTrabajador");
             string salario = GetProp(emp, "Sueldo", "Salario", "SueldoMensual");
             // When the employee object has no salary value, total earnings stand in for it. With
             // no items the slip prints "0.00", and a negative total also prints 0.00.
@@ -425,8 +428,9 @@ namespace ROLPAGOS360.Services
                 if (prop == null) continue;
 
                 object? value = prop.GetValue(obj);
+                // Invariant text, so GetDecimal reads 113.40 as 113.40 under es-EC too.
                 if (value != null)
-                    return value.ToString() ?? "";
+                    return Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
             }
 
             return "";

@@ -340,10 +340,10 @@ namespace ROLPAGOS360.ViewModels
                         // ✅ leer desde vigentes COBRANZAS
                         var tipo = nk.Substring("PRESTAMOS ".Length).Trim();
 
-                        // mapeo robusto a los 5 tipos VigCredito
+                        // mapeo a las claves de GetDescuentoPrestamosMensualPorTipo (COMPAÑIA va en EMPRESA)
                         if (tipo.Contains("QUIRO")) tipo = "QUIROGRAFARIO";
                         else if (tipo.Contains("HIPO")) tipo = "HIPOTECARIO";
-                        else if (tipo.Contains("COMPANIA") || tipo.Contains("COMPA")) tipo = "COMPANIA";
+                        else if (tipo.Contains("COMPANIA") || tipo.Contains("COMPA")) tipo = "EMPRESA";
                         else if (tipo.Contains("EMPRESA")) tipo = "EMPRESA";
                         else if (tipo.Contains("OTRO")) tipo = "OTROS";
                         else if (tipo != "OTROS" && tipo.EndsWith("S") && tipo.Length > 1) tipo = tipo.TrimEnd('S');

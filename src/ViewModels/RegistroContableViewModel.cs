@@ -340,11 +340,10 @@ namespace ROLPAGOS360.ViewModels
                 asiento.Descripcion = asiento.Referencia ?? "";
                 asiento.Glosa = asiento.Referencia ?? "";
 
+                // The save reloads every period into Db.Asientos, so the filtered query is loaded
+                // again, as the delete paths do. Cargar overwrites MensajeEdicion, so it goes after.
+                Cargar();
                 MensajeEdicion = $"Cambios guardados en asiento ID {asiento.Id}.";
-
-                // Account and reference edits do not change amounts, but totals are recomputed
-                // anyway to stay in step with the rows.
-                RecalcularTotales();
             }
             catch (Exception ex)
             {
