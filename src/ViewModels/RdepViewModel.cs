@@ -272,14 +272,14 @@ namespace ROLPAGOS360.ViewModels
 
             var a = Db.GetRdepManual(ParseIntSafe(Anio), EmpleadoSeleccionado.CodigoTrabajador);
 
-            // The stored values are shown in the current culture's format through ToString.
-            // ParseDecimalSafe has to read them back when they are saved.
+            // The stored values are shown in the invariant format, the first one ParseDecimalSafe
+            // tries, so an untouched 1500.25 is saved back as 1500.25 under es-EC too.
             SistemaSalarioNetoTexto = a.SistemaSalarioNeto.ToString();
-            IngresosOtrosEmpleadoresTexto = a.IngresosOtrosEmpleadores.ToString();
-            AporteIessOtrosEmpleadoresTexto = a.AporteIessOtrosEmpleadores.ToString();
-            ImpuestoRetenidoAsumidoOtrosEmpleadoresTexto = a.ImpuestoRetenidoAsumidoOtrosEmpleadores.ToString();
-            ExoneracionDiscapacidadTexto = a.ExoneracionDiscapacidad.ToString();
-            ExoneracionTerceraEdadTexto = a.ExoneracionTerceraEdad.ToString();
+            IngresosOtrosEmpleadoresTexto = a.IngresosOtrosEmpleadores.ToString(CultureInfo.InvariantCulture);
+            AporteIessOtrosEmpleadoresTexto = a.AporteIessOtrosEmpleadores.ToString(CultureInfo.InvariantCulture);
+            ImpuestoRetenidoAsumidoOtrosEmpleadoresTexto = a.ImpuestoRetenidoAsumidoOtrosEmpleadores.ToString(CultureInfo.InvariantCulture);
+            ExoneracionDiscapacidadTexto = a.ExoneracionDiscapacidad.ToString(CultureInfo.InvariantCulture);
+            ExoneracionTerceraEdadTexto = a.ExoneracionTerceraEdad.ToString(CultureInfo.InvariantCulture);
         }
 
         private void LimpiarManual()
