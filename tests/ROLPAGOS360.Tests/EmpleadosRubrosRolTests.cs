@@ -6,7 +6,7 @@ namespace ROLPAGOS360.Tests;
 [Collection("Db")]
 public class EmpleadosRubrosRolTests : IDisposable
 {
-    // The database file may outlive a run, so cédulas are new on every run.
+    // Cédulas of this class only, apart from those of the other test classes.
     private static readonly string Run = Guid.NewGuid().ToString("N")[..8];
 
     private static readonly Lazy<int> OtraEmpresa = new(() => Db.InsertEmpresa("TERCERA ERR S.A."));

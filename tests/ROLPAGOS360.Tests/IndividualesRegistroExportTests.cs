@@ -14,8 +14,7 @@ namespace ROLPAGOS360.Tests;
 [Collection("Db")]
 public class RegistroContableTests
 {
-    // A year of this run's own: the test database may outlive a run, and InsertAsiento's
-    // duplicate guard does not hold, so fixed periods would pile up rows.
+    // A year of this class's own, apart from the periods of the other test classes.
     private static readonly string A = Random.Shared.Next(2100, 9000).ToString();
 
     [Fact]
