@@ -329,7 +329,6 @@ CREATE TABLE IF NOT EXISTS AsientosContables (
             try { EnsureImpuestoRentaTables(); } catch { }
             try { EnsureRdepManualTables(); } catch { }
             try { EnsureRolDetallesInfra(cn); } catch { }
-            try { EnsureConfigContableEmpresa(cn, EmpresaActualId <= 0 ? 1 : EmpresaActualId); } catch { }
 
             // Carga en memoria
             RefreshEmpleados();

@@ -31,9 +31,6 @@ namespace ROLPAGOS360.ViewModels
         private int _anio = DateTime.Today.Year;
         public int Anio { get => _anio; set { _anio = value; OnPropertyChanged(nameof(Anio)); } }
 
-        private decimal _total;
-        public decimal Total { get => _total; private set { _total = value; OnPropertyChanged(nameof(Total)); } }
-
         public ICommand ConsultarCommand { get; }
 
         public ConsultasViewModel()
@@ -52,8 +49,6 @@ namespace ROLPAGOS360.ViewModels
             Detalles.Clear();
             foreach (var d in Db.GetRolDetallesAnio(EmpleadoSeleccionado.Cedula, Anio))
                 Detalles.Add(d);
-
-            Total = Math.Round(Detalles.Sum(d => d.Valor), 2);
         }
     }
 }

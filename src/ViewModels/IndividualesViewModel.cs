@@ -214,6 +214,9 @@ namespace ROLPAGOS360.ViewModels
         /// </summary>
         private static bool EsRubroPrestamo(string n) => NormalizeKey(n).StartsWith("PRESTAMOS ");
 
+        // Income tax is stored under the single key "IMP. RENTA", as the rol and Cálculo IR keep it.
+        private static string ClaveRol(string n) => EsRubroImpuestoRenta(n) ? "IMP. RENTA" : n;
+
         private static bool EsRubroAutomatico(string n)
         {
             return EsRubroDecimoTercero(n)
@@ -287,7 +290,7 @@ namespace ROLPAGOS360.ViewModels
                 var rubrosActivos = Db.Rubros.Where(r => r.Activo).ToList();
 
                 var rubroKeysActivos = new HashSet<string>(
-                    rubrosActivos.Select(r => NormalizeKey(r.Nombre ?? ""))
+                    rubrosActivos.Select(r => NormalizeKey(ClaveRol(r.Nombre ?? "")))
                                  .Where(k => !string.IsNullOrWhiteSpace(k))
                 );
 
@@ -366,7 +369,7 @@ namespace ROLPAGOS360.ViewModels
                     // shows whatever value is already stored, or 0 if nothing is.
                     if (EsRubroAutomatico(nombre) || nk == "SUELDO MENSUAL")
                     {
-                        Db.UpsertRolDetalle(cedula, Periodo, nombre, valorCalculado);
+                        Db.UpsertRolDetalle(cedula, Periodo, ClaveRol(nombre), valorCalculado);
                     }
                 }
 
@@ -392,7 +395,7 @@ namespace ROLPAGOS360.ViewModels
                     var concepto = (rubro.Nombre ?? "").Trim();
                     var tipoCatalogo = (rubro.Tipo ?? "").Trim();
 
-                    var key = NormalizeKey(concepto);
+                    var key = NormalizeKey(ClaveRol(concepto));
                     // An active item with no stored row shows 0.
                     dicGuardado.TryGetValue(key, out var valor);
 

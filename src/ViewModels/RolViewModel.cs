@@ -518,9 +518,8 @@ namespace ROLPAGOS360.ViewModels
                     Db.UpsertRolDetalle(cedula, Periodo, nombre, val);
             }
 
-            // After the sync, remove loan rows whose normalized name no longer matches an active
-            // loan item. This leaves no orphan loan lines.
-            Db.SyncPrestamosToRolDetalle(cedula, Periodo);
+            // Remove loan rows whose normalized name no longer matches an active loan item. This
+            // leaves no orphan loan lines.
 
             var rubrosPrestamoCanonico = new System.Collections.Generic.HashSet<string>(
                 rubros
