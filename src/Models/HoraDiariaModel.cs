@@ -25,7 +25,7 @@ namespace ROLPAGOS360.Models
         public DateTime Fecha
         {
             get => _fecha;
-            // Setting Fecha also triggers a recalculation, though the split does not read it.
+            // Setting Fecha also triggers a recalculation: Saturday and Sunday split differently.
             set { _fecha = value; OnPropertyChanged(); Recalcular(); }
         }
 
@@ -105,7 +105,7 @@ namespace ROLPAGOS360.Models
         public string? Observacion
         {
             get => _observacion;
-            set { _observacion = value; OnPropertyChanged(); }
+            set { _observacion = value; OnPropertyChanged(); Recalcular(); }
         }
 
         public event PropertyChangedEventHandler? PropertyChanged;
@@ -130,9 +130,9 @@ namespace ROLPAGOS360.Models
         private static decimal HorasIntervalo(string? ini, string? fin)
         {
             if (!TryHora(ini ?? "", out var a) || !TryHora(fin ?? "", out var b)) return 0m;
-            // An exit at or before entry, such as a night shift, yields 0 instead of a negative
-            // span.
-            if (b <= a) return 0m; // cruza medianoche no soportado
+            // An exit at or before the entry is read as the next day, as the Control de horas
+            // screen does: 17:00 to 08:00 is 15 h, and equal times count as 24 h.
+            if (b <= a) b = b.Add(TimeSpan.FromDays(1));
             // Example: 08:00 to 17:30 is 570 minutes, which gives 9.5 h.
             return (decimal)(b - a).TotalMinutes / 60m;
         }
@@ -152,14 +152,19 @@ namespace ROLPAGOS360.Models
             HorasTotales = totalDia;
 
             // 2) REPARTO SEGÚN LÍMITES POR DÍA
-            decimal ordinarias = Math.Min(totalDia, LimiteOrdinarioDia);
+            // Sábado, domingo y feriado (por la observación) pasan enteros a extraordinarias,
+            // como en la pantalla de Control de horas.
+            var obs = (Observacion ?? "").ToUpperInvariant();
+            bool todoExtra = Fecha.DayOfWeek == DayOfWeek.Saturday || Fecha.DayOfWeek == DayOfWeek.Sunday ||
+                             obs.Contains("FERIADO") || obs.Contains("FESTIVO") || obs.Contains("DESCANSO OBLIGATORIO");
+            decimal ordinarias = todoExtra ? 0m : Math.Min(totalDia, LimiteOrdinarioDia);
 
             // Example: 13.5 h with limits 8 and 4 gives 8 ordinary, 4 supplementary and 1.5
             // extraordinary.
             decimal exceso = Math.Max(totalDia - LimiteOrdinarioDia, 0m);
-            decimal supl = Math.Min(exceso, LimiteSuplementariasDia);
+            decimal supl = todoExtra ? 0m : Math.Min(exceso, LimiteSuplementariasDia);
 
-            decimal extras = Math.Max(exceso - LimiteSuplementariasDia, 0m);
+            decimal extras = todoExtra ? totalDia : Math.Max(exceso - LimiteSuplementariasDia, 0m);
 
             // 3) ASIGNACIÓN
             HorasOrdinarias = Math.Round(ordinarias, 2);

@@ -389,8 +389,8 @@ namespace ROLPAGOS360.ViewModels
                 // stays saved.
                 xml.Save(sfd.FileName);
 
-                AbrirCarpetaSeleccionandoArchivo(sfd.FileName);
                 MensajeEstado = "XML generado correctamente. Se abrió la carpeta de destino.";
+                AbrirCarpetaSeleccionandoArchivo(sfd.FileName);
             }
             catch (Exception ex)
             {

@@ -77,11 +77,12 @@ public class RdepManualTests
 [Collection("Db")]
 public class HorasDiariasTests
 {
-    private static void Dia(string cedula, DateTime fecha, string entrada, string salida)
+    private static void Dia(string cedula, DateTime fecha, string entrada, string salida,
+                            string almuerzo = "12:00", string? obs = null)
         => Db.UpsertHoraDiaria(new HoraDiariaModel
         {
             Cedula = cedula, Fecha = fecha, Entrada = entrada, Salida = salida,
-            AlmuerzoSalida = "12:00", AlmuerzoIngreso = "13:00"
+            AlmuerzoSalida = almuerzo, AlmuerzoIngreso = almuerzo == "" ? "" : "13:00", Observacion = obs
         });
 
     [Fact]
@@ -101,14 +102,16 @@ public class HorasDiariasTests
     }
 
     [Fact]
-    public void HorasExtrasPaganSoloSuplementariasAl50YExtraordinariasAl100()
+    public void HorasExtrasPaganElRepartoDeLaPantallaAl50YAl100()
     {
         Db.EnsureHorasDiarias();
-        Dia("0907000702", new DateTime(2031, 4, 1), "08:00", "17:00");   // 8 h: nothing extra
-        Dia("0907000702", new DateTime(2031, 4, 2), "07:00", "21:30");   // 13.5 h: 4 supl. + 1.5 extr.
+        Dia("0907000702", new DateTime(2026, 3, 2), "07:00", "21:30");        // Monday 13.5 h: 8 / 4 supl. / 1.5 extr.
+        Dia("0907000702", new DateTime(2026, 3, 4), "17:00", "08:00", "");    // past midnight 15 h: 8 / 4 / 3
+        Dia("0907000702", new DateTime(2026, 3, 5), "08:00", "10:00", "", "Feriado local"); // 2 h extr.
+        Dia("0907000702", new DateTime(2026, 3, 7), "08:00", "13:00", "");    // Saturday: 5 h extr.
 
-        // Hourly value 480 / 240 = 2.
-        Assert.Equal(12.00m, Db.GetValorHorasExtrasMensual("0907000702", "2031-04", 480m, "HORAS EXTRAS 50%"));
-        Assert.Equal(6.00m, Db.GetValorHorasExtrasMensual("0907000702", "2031-04", 480m, "HORAS EXTRAS 100%"));
+        // Hourly value 1200 / 240 = 5: 8 h x 5 x 1.5 and 11.5 h x 5 x 2.
+        Assert.Equal(60.00m, Db.GetValorHorasExtrasMensual("0907000702", "2026-03", 1200m, "HORAS EXTRAS 50%"));
+        Assert.Equal(115.00m, Db.GetValorHorasExtrasMensual("0907000702", "2026-03", 1200m, "HORAS EXTRAS 100%"));
     }
 }
