@@ -143,6 +143,28 @@ WHERE Id = $id
             return set;
         }
 
+        /// <summary>
+        /// Rebuilds a table whose primary key was created without EmpresaId, so that each company
+        /// keeps its own rows: the new table takes the given columns and key, and every row is
+        /// copied across. Once the key holds EmpresaId, later runs do nothing.
+        /// </summary>
+        private static void RehacerConPkEmpresa(SqliteConnection cn, string tabla, string definicion)
+        {
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = "SELECT COUNT(*) FROM pragma_table_info($tabla) WHERE name = 'EmpresaId' AND pk > 0;";
+            cmd.Parameters.AddWithValue("$tabla", tabla);
+            if (Convert.ToInt64(cmd.ExecuteScalar()) > 0) return;
+
+            var cols = string.Join(", ", GetTableColumns(cn, tabla));
+            cmd.Parameters.Clear();
+            cmd.CommandText = $@"
+CREATE TABLE {tabla}_new({definicion});
+INSERT INTO {tabla}_new({cols}) SELECT {cols} FROM {tabla};
+DROP TABLE {tabla};
+ALTER TABLE {tabla}_new RENAME TO {tabla};";
+            cmd.ExecuteNonQuery();
+        }
+
         private static void EnsureEmpleadosHasId(SqliteConnection cn)
         {
             // Si ya existe Id, no hacemos nada

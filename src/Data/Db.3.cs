@@ -294,6 +294,20 @@ CREATE TABLE IF NOT EXISTS GastosPersonales(
             AddColumnIfNotExists(cn, "GastosPersonales", "Turismo", "REAL", "0");
             // Adding the column to an existing table puts the default 0 in every old row.
             AddColumnIfNotExists(cn, "GastosPersonales", "EmpresaId", "INTEGER", "0");
+            // The key (Anio, CodigoTrabajador) would let one company's worker block the same code
+            // in every other company.
+            RehacerConPkEmpresa(cn, "GastosPersonales", @"
+    EmpresaId INTEGER NOT NULL DEFAULT 0,
+    Anio INTEGER NOT NULL,
+    CodigoTrabajador TEXT NOT NULL,
+    Vivienda REAL NOT NULL DEFAULT 0,
+    Salud REAL NOT NULL DEFAULT 0,
+    Educacion REAL NOT NULL DEFAULT 0,
+    Alimentacion REAL NOT NULL DEFAULT 0,
+    Vestimenta REAL NOT NULL DEFAULT 0,
+    Turismo REAL NOT NULL DEFAULT 0,
+    EsCatastrofica INTEGER NOT NULL DEFAULT 0,
+    PRIMARY KEY (EmpresaId, Anio, CodigoTrabajador)");
 
             // This runs after the EmpresaId column is added, since the index needs it. Rows that
             // existed before get EmpresaId 0 and are not seen by the reads filtered by the current

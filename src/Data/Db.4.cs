@@ -85,6 +85,16 @@ WHERE IFNULL(EmpresaId,0) = 0;";
                     x3.ExecuteNonQuery();
                 }
 
+                // The table was created with Anio alone as its key, which lets one company's year
+                // block every other company's.
+                RehacerConPkEmpresa(cn, "ImpuestoRentaParametros", @"
+    EmpresaId INTEGER NOT NULL DEFAULT 0,
+    Anio INTEGER NOT NULL,
+    Cfb REAL DEFAULT 0,
+    RebajaGeneralPct REAL DEFAULT 0,
+    RebajaCatastroPct REAL DEFAULT 0,
+    PRIMARY KEY (EmpresaId, Anio)");
+
                 cmd.CommandText = "CREATE INDEX IF NOT EXISTS IX_IR_Param_Emp_Anio ON ImpuestoRentaParametros(EmpresaId, Anio);";
                 cmd.ExecuteNonQuery();
 

@@ -446,15 +446,15 @@ namespace ROLPAGOS360.ViewModels
                 {
                     try
                     {
-                        decimal fracBasica = ParseDecimalSafe(row.Cell(1).GetValue<string>());
+                        decimal fracBasica = ParseDecimalSafe(row.Cell(1).Value.ToString(CultureInfo.InvariantCulture));
 
-                        string col2 = row.Cell(2).GetValue<string>();
+                        string col2 = row.Cell(2).Value.ToString(CultureInfo.InvariantCulture);
                         decimal exceso = (col2 ?? "").Trim().ToLowerInvariant().Contains("adelante")
                             ? 0m
                             : ParseDecimalSafe(col2);
 
-                        decimal impuesto = ParseDecimalSafe(row.Cell(3).GetValue<string>());
-                        decimal pct = ParseDecimalSafe(row.Cell(4).GetValue<string>());
+                        decimal impuesto = ParseDecimalSafe(row.Cell(3).Value.ToString(CultureInfo.InvariantCulture));
+                        decimal pct = ParseDecimalSafe(row.Cell(4).Value.ToString(CultureInfo.InvariantCulture));
 
                         if (fracBasica == 0 && exceso == 0 && impuesto == 0 && pct == 0)
                             continue;
@@ -671,8 +671,8 @@ namespace ROLPAGOS360.ViewModels
                 {
                     try
                     {
-                        int cargas = ParseIntSafe(row.Cell(1).GetValue<string>(), 0);
-                        int canastas = ParseIntSafe(row.Cell(2).GetValue<string>(), 0);
+                        int cargas = ParseIntSafe(row.Cell(1).Value.ToString(CultureInfo.InvariantCulture), 0);
+                        int canastas = ParseIntSafe(row.Cell(2).Value.ToString(CultureInfo.InvariantCulture), 0);
 
                         if (cargas < 0) cargas = 0;
                         // Unlike the clipboard import, rows with both cells blank are not skipped;

@@ -143,4 +143,28 @@ public class ImpuestoRentaGastosTests
         Assert.Equivalent(gp, leido);
         Assert.Equal(2100.5m, Db.GetGastosPersonalesTotal(AnioIr, new EmpleadoModel { CodigoTrabajador = "IRGP6" }));
     }
+
+    [Fact]
+    public void CadaEmpresaGuardaSusParametrosYGastosDelMismoAnioYCodigo()
+    {
+        const int anio = 2198;
+        void Guardar(int empresa, decimal cfb, decimal vivienda)
+        {
+            Db.SetEmpresaActual(empresa);
+            Db.SaveImpuestoRentaParametros(new ImpuestoRentaParametroModel { Anio = anio, Cfb = cfb });
+            Db.SaveGastosPersonales(new GastosPersonalesModel { Anio = anio, CodigoTrabajador = "IRGP7", Vivienda = vivienda });
+        }
+        try
+        {
+            Guardar(1, 800m, 100m);
+            Guardar(912, 900m, 200m);
+            Assert.Equal((900m, 200m), (Db.GetImpuestoRentaParametros(anio).Cfb, Db.GetGastosPersonales(anio, "IRGP7").Vivienda));
+            Db.SetEmpresaActual(1);
+            Assert.Equal((800m, 100m), (Db.GetImpuestoRentaParametros(anio).Cfb, Db.GetGastosPersonales(anio, "IRGP7").Vivienda));
+        }
+        finally
+        {
+            Db.SetEmpresaActual(1);
+        }
+    }
 }
