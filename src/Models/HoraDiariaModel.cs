@@ -137,6 +137,18 @@ namespace ROLPAGOS360.Models
             return (decimal)(b - a).TotalMinutes / 60m;
         }
 
+        /// <summary>
+        /// A day counts as a holiday only by keyword in the observation, ignoring case, here and
+        /// on the Control de horas screen.
+        /// </summary>
+        public static bool EsFeriadoPorObservacion(string? observacion)
+        {
+            var obs = (observacion ?? "").Trim().ToUpperInvariant();
+            return obs.Contains("FERIADO") ||
+                   obs.Contains("FESTIVO") ||
+                   obs.Contains("DESCANSO OBLIGATORIO");
+        }
+
         public void Recalcular()
         {
             // 1) HORAS TOTALES + DESCUENTO DE ALMUERZO
@@ -154,9 +166,8 @@ namespace ROLPAGOS360.Models
             // 2) REPARTO SEGÚN LÍMITES POR DÍA
             // Sábado, domingo y feriado (por la observación) pasan enteros a extraordinarias,
             // como en la pantalla de Control de horas.
-            var obs = (Observacion ?? "").ToUpperInvariant();
             bool todoExtra = Fecha.DayOfWeek == DayOfWeek.Saturday || Fecha.DayOfWeek == DayOfWeek.Sunday ||
-                             obs.Contains("FERIADO") || obs.Contains("FESTIVO") || obs.Contains("DESCANSO OBLIGATORIO");
+                             EsFeriadoPorObservacion(Observacion);
             decimal ordinarias = todoExtra ? 0m : Math.Min(totalDia, LimiteOrdinarioDia);
 
             // Example: 13.5 h with limits 8 and 4 gives 8 ordinary, 4 supplementary and 1.5

@@ -920,13 +920,7 @@ namespace ROLPAGOS360.ViewModels
         /// observation containing these words, even inside a longer sentence, turns the whole day
         /// into extraordinary hours.
         /// </summary>
-        private bool EsFeriadoPorObservacion()
-        {
-            var obs = (Observacion ?? "").Trim().ToUpperInvariant();
-            return obs.Contains("FERIADO") ||
-                   obs.Contains("FESTIVO") ||
-                   obs.Contains("DESCANSO OBLIGATORIO");
-        }
+        private bool EsFeriadoPorObservacion() => HoraDiariaModel.EsFeriadoPorObservacion(Observacion);
 
         private void SetHoras(int minTotal, int minOrd, int minSup, int minExt, int minNoc)
         {

@@ -520,7 +520,6 @@ namespace ROLPAGOS360.ViewModels
 
             // Remove loan rows whose normalized name no longer matches an active loan item. This
             // leaves no orphan loan lines.
-
             var rubrosPrestamoCanonico = new System.Collections.Generic.HashSet<string>(
                 rubros
                     .Where(r => EsRubroPrestamo(r.Nombre ?? ""))
