@@ -64,6 +64,9 @@ namespace ROLPAGOS360
                     "Error crítico",
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
+
+                // No window was opened, so the process would otherwise stay running unseen.
+                Shutdown();
             }
         }
 

@@ -293,10 +293,11 @@ namespace ROLPAGOS360.Services
                 // dropped. A row with both values set appears in both sections.
                 if (!incluirCeros && ingreso == 0 && descuento == 0) continue;
 
-                // Zero amounts never reach a section here, even with incluirCeros on, because the
-                // row must be non-zero in that section to be added.
-                if (ingreso != 0) sqlIngresos.Add(item);
-                if (descuento != 0) sqlDescuentos.Add(item);
+                // With incluirCeros on, a zero row goes to the section its Tipo names, as in the
+                // HTML export.
+                bool esTipoIngreso = GetProp(item, "Tipo").Trim().ToUpperInvariant() == "INGRESO";
+                if (ingreso != 0 || (incluirCeros && descuento == 0 && esTipoIngreso)) sqlIngresos.Add(item);
+                if (descuento != 0 || (incluirCeros && ingreso == 0 && !esTipoIngreso)) sqlDescuentos.Add(item);
             }
 
             DrawSection("INGRESOS", sqlIngresos, true);

@@ -959,8 +959,9 @@ namespace ROLPAGOS360.ViewModels
                 }
             }
 
-            // Acepta "07:30", "7:30:00", etc.
-            if (TimeSpan.TryParse(s, out ts))
+            // Acepta "07:30", "7:30:00", etc. A bare "24" parses as 24 days, so anything of a day
+            // or more is no time of day.
+            if (TimeSpan.TryParse(s, out ts) && ts < TimeSpan.FromDays(1))
                 return true;
 
             // Acepta "7:5" => 07:05

@@ -81,11 +81,27 @@ namespace ROLPAGOS360.ViewModels
             ActualizarTotales();
 
             // The DispatcherTimer ticks on the UI thread, so ActualizarTotales can raise
-            // PropertyChanged without marshalling; the timer is never stopped here, so it keeps
-            // firing while this instance lives.
+            // PropertyChanged without marshalling. DashboardView stops it when unloaded and starts
+            // it again when loaded, so a dashboard that is no longer shown stops recomputing.
             _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             _timer.Tick += (_, __) => ActualizarTotales();
             _timer.Start();
+        }
+
+        // Counts the dashboard views loaded, so one view unloading after its replacement has
+        // loaded does not stop the timer of the view still shown.
+        private int _vistasCargadas;
+
+        public void ReanudarRefresco()
+        {
+            if (_vistasCargadas++ > 0) return;
+            ActualizarTotales();
+            _timer.Start();
+        }
+
+        public void DetenerRefresco()
+        {
+            if (--_vistasCargadas == 0) _timer.Stop();
         }
 
         /// <summary>
@@ -104,13 +120,13 @@ namespace ROLPAGOS360.ViewModels
 
             TotalRubros = rubros.Count;
             // Tipo is compared ignoring case and null Tipo is skipped, so an item with no type
-            // joins neither total.
-            TotalIngresosConfigurados = rubros.Where(r => r.Tipo != null && r.Tipo.Equals("Ingreso", StringComparison.OrdinalIgnoreCase)).Sum(r => r.Valor);
+            // joins neither total. Items in percentage mode are left out; their sums follow below.
+            TotalIngresosConfigurados = rubros.Where(r => r.Tipo != null && r.Tipo.Equals("Ingreso", StringComparison.OrdinalIgnoreCase) && !r.EsPorcentaje).Sum(r => r.Valor);
             // "Descuento" and "Egreso" both count as deductions.
-            TotalDescuentosConfigurados = rubros.Where(r => r.Tipo != null && (r.Tipo.Equals("Descuento", StringComparison.OrdinalIgnoreCase) || r.Tipo.Equals("Egreso", StringComparison.OrdinalIgnoreCase))).Sum(r => r.Valor);
+            TotalDescuentosConfigurados = rubros.Where(r => r.Tipo != null && (r.Tipo.Equals("Descuento", StringComparison.OrdinalIgnoreCase) || r.Tipo.Equals("Egreso", StringComparison.OrdinalIgnoreCase)) && !r.EsPorcentaje).Sum(r => r.Valor);
 
-            // The net mixes fixed amounts and percentage items, because both sums above include
-            // items with EsPorcentaje set. Example: income 500 plus a 10 percent item gives 510.
+            // The net is of fixed amounts only. Example: income 500 plus a 10 percent item gives
+            // 500.
             NetoConfigurado = TotalIngresosConfigurados - TotalDescuentosConfigurados;
 
             // Los porcentajes se leen cuando EsPorcentaje está marcado.

@@ -23,6 +23,7 @@ namespace ROLPAGOS360.ViewModels
 
         private string _mensajeEstado = "Selecciona empleado y año, luego Cargar.";
 
+        private decimal _limiteFinalGp;
         private string _vivienda = "";
         private string _salud = "";
         private string _educacion = "";
@@ -329,12 +330,12 @@ namespace ROLPAGOS360.ViewModels
                 decimal gpEducacion = ParseDec(Educacion);
                 decimal gpAlimentacion = ParseDec(Alimentacion);
                 decimal gpVestimenta = ParseDec(Vestimenta);
-                // This sum leaves out Turismo, while GetTotalGp and the estimate shown on screen
-                // include it. Keep that in mind when comparing the two figures.
-                decimal rebajaAplicada = gpVivienda + gpSalud + gpEducacion + gpAlimentacion + gpVestimenta;
+                // As in the estimate shown on screen, the expenses include Turismo and are capped
+                // at the limit RefrescarAuto worked out.
+                decimal rebajaAplicada = Math.Min(GetTotalGp(), _limiteFinalGp);
 
-                // This value is written to V32. It subtracts the full entered expenses without the
-                // cap applied in RefrescarAuto, and is floored at zero.
+                // This value is written to V32. It subtracts the capped expenses and is floored at
+                // zero.
                 decimal impuestoRentaAnual = Math.Max(0, ingresoAnual - iessAnual - rebajaAplicada);
 
                 // Causado and APagar come from the data layer's calculation for the employee, not
@@ -542,6 +543,7 @@ namespace ROLPAGOS360.ViewModels
             // base and the family-basket value times the basket count. If cfb is missing, this
             // ceiling and the rebate both become zero.
             decimal limiteFinalGp = Math.Min(techoGp80, techoPorCanastas);
+            _limiteFinalGp = limiteFinalGp;
 
             decimal gp = GetTotalGp();
             // Expenses above the limit are ignored. For example, gp 3,000 against a limit of 2,400
@@ -666,8 +668,9 @@ namespace ROLPAGOS360.ViewModels
         }
 
         /// <summary>
-        /// Invariant culture is tried first, so "1,234.50" reads as 1234.5. If that fails, es-EC is
-        /// tried. Text that cannot be parsed, or is blank, counts as zero without any error.
+        /// Invariant culture is tried first, so "1,234.50" reads as 1234.5. A lone comma is not
+        /// read there as a thousands separator, so "12,50" fails it and es-EC reads 12.50. Text
+        /// that cannot be parsed, or is blank, counts as zero without any error.
         /// </summary>
         private static decimal ParseDec(string? s)
         {
@@ -680,7 +683,8 @@ namespace ROLPAGOS360.ViewModels
 
             decimal value;
 
-            if (decimal.TryParse(texto, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out value))
+            var estilo = texto.Contains('.') && texto.Contains(',') ? System.Globalization.NumberStyles.Any : System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands;
+            if (decimal.TryParse(texto, estilo, System.Globalization.CultureInfo.InvariantCulture, out value))
             {
                 return value;
             }

@@ -1018,15 +1018,16 @@ private static string[] SplitRows(string raw)
 
         /// <summary>
         /// Tries the invariant culture first, then es-EC, then the current culture, and returns 0
-        /// when none succeed, so a bad cell is read as zero and never throws. With NumberStyles.Any
-        /// the invariant pass reads "12,208" as 12208, so a comma is taken as a thousands separator
-        /// before es-EC gets a chance to read it as a decimal.
+        /// when none succeed, so a bad cell is read as zero and never throws. The invariant pass
+        /// takes a comma as a thousands separator only beside a dot, as in "11,902.00", so a lone
+        /// comma such as "12,208" is left to es-EC, which reads it as a decimal.
         /// </summary>
         private static decimal ParseDecimalSafe(string? s)
         {
             s = (s ?? "").Trim();
 
-            if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var a)) return a;
+            var estilo = s.Contains('.') && s.Contains(',') ? NumberStyles.Any : NumberStyles.Any & ~NumberStyles.AllowThousands;
+            if (decimal.TryParse(s, estilo, CultureInfo.InvariantCulture, out var a)) return a;
             if (decimal.TryParse(s, NumberStyles.Any, new CultureInfo("es-EC"), out var b)) return b;
             if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out var c)) return c;
 

@@ -25,6 +25,9 @@ namespace ROLPAGOS360.ViewModels
             get => _empleadoSeleccionado;
             set
             {
+                // Another employee or period drops the slip built for the previous one, so it
+                // cannot be printed under the new selection.
+                if (!Equals(value, _empleadoSeleccionado)) { Detalles.Clear(); ResetTotales(); }
                 _empleadoSeleccionado = value;
                 OnPropertyChanged(nameof(EmpleadoSeleccionado));
             }
@@ -84,6 +87,7 @@ namespace ROLPAGOS360.ViewModels
             get => _mesSeleccionado;
             set
             {
+                if (!Equals(value, _mesSeleccionado)) { Detalles.Clear(); ResetTotales(); }
                 _mesSeleccionado = value;
                 OnPropertyChanged(nameof(MesSeleccionado));
                 OnPropertyChanged(nameof(Periodo));
@@ -95,6 +99,7 @@ namespace ROLPAGOS360.ViewModels
             get => _anio;
             set
             {
+                if (value != _anio) { Detalles.Clear(); ResetTotales(); }
                 _anio = value;
                 OnPropertyChanged(nameof(Anio));
                 OnPropertyChanged(nameof(Periodo));

@@ -85,6 +85,10 @@ namespace ROLPAGOS360.ViewModels
                 }
                 catch (Exception ex)
                 {
+                    // The header goes back to the company Db is on, so choosing the new one again
+                    // retries the switch.
+                    _empresaHeaderSeleccionada = EmpresasHeader.FirstOrDefault(x => x.Id == Db.EmpresaActualId);
+                    OnPropertyChanged(nameof(EmpresaHeaderSeleccionada));
                     MessageBox.Show(
                         "No se pudo cambiar de empresa.\n\n" + ex.Message,
                         "Error",
@@ -333,13 +337,18 @@ namespace ROLPAGOS360.ViewModels
 
                 // Db is switched and its caches refreshed only when the fallback picked a
                 // different company than the active one. This avoids reloading data on every
-                // header refresh.
+                // header refresh. As in the header's own switch, the per-company view models are
+                // dropped and the dashboard replaces the view that showed the old company.
                 if (seleccionada != null && Db.EmpresaActualId != seleccionada.Id)
                 {
                     Db.SetEmpresaActual(seleccionada.Id);
                     Db.RefreshEmpleados();
                     Db.RefreshRubros();
                     Db.RefreshAsientos();
+                    _provisionesVM = null;
+                    _prestamosVM = null;
+                    _registroVM = null;
+                    MostrarDashboardSeguro();
                 }
             }
             finally

@@ -254,12 +254,12 @@ namespace ROLPAGOS360.ViewModels
                 .Replace("$", "")
                 .Trim();
 
-            if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var x))
+            var estilo = s.Contains('.') && s.Contains(',') ? NumberStyles.Any : NumberStyles.Any & ~NumberStyles.AllowThousands;
+            if (decimal.TryParse(s, estilo, CultureInfo.InvariantCulture, out var x))
                 return x;
 
-            // The invariant culture is tried first, so "1,50" is read as 150 rather than 1.50,
-            // because NumberStyles.Any accepts the comma as a thousands separator. Only text the
-            // invariant parse rejects falls through to es-EC.
+            // The invariant culture is tried first. It takes a comma as a thousands separator only
+            // beside a dot, so "1,50" falls through to es-EC and is read as 1.50.
             if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.CreateSpecificCulture("es-EC"), out x))
                 return x;
 

@@ -249,8 +249,10 @@ namespace ROLPAGOS360.ViewModels
         {
             var k = K(n);
 
-            return k.Contains("DECIMO") ||
-                   k.Contains("FONDOS") ||
+            // The same names the rol computes: "DECIMA", "13RO", "14TO" and the singular "FONDO DE
+            // RESERVA" too.
+            return k.Contains("DECIMO") || k.Contains("DECIMA") || k.Contains("13RO") || k.Contains("14TO") ||
+                   k.Contains("FONDOS") || k.Contains("FONDO DE RESERVA") ||
                    EsImpRenta(n) ||
                    EsRubroPrestamo(n) ||
                    EsHorasExtras(n) ||
@@ -617,7 +619,10 @@ namespace ROLPAGOS360.ViewModels
             if (!PuedeAgregar())
                 return;
 
-            if (!decimal.TryParse(ValorManualTexto, NumberStyles.Any, CultureInfo.CurrentCulture, out decimal valor) &&
+            // A thousands separator counts only beside a decimal one, so "9.45" is not 945 on a
+            // comma-decimal system.
+            var estilo = (ValorManualTexto ?? "").Contains('.') && (ValorManualTexto ?? "").Contains(',') ? NumberStyles.Any : NumberStyles.Any & ~NumberStyles.AllowThousands;
+            if (!decimal.TryParse(ValorManualTexto, estilo, CultureInfo.CurrentCulture, out decimal valor) &&
                 !decimal.TryParse(ValorManualTexto, NumberStyles.Any, CultureInfo.InvariantCulture, out valor))
             {
                 MessageBox.Show("Valor inválido.", "Nómina 360 Pro");

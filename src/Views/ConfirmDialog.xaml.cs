@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 
 namespace ROLPAGOS360.Views
@@ -8,7 +9,7 @@ namespace ROLPAGOS360.Views
         public string Mensaje { get; set; } = "";
         /// <summary>
         /// Mirrors DialogResult so callers can read the choice even when the window was shown with
-        /// Show rather than ShowDialog.
+        /// Show rather than ShowDialog, where DialogResult cannot be set.
         /// </summary>
         public bool Resultado { get; private set; }
 
@@ -23,14 +24,14 @@ namespace ROLPAGOS360.Views
         private void Aceptar_Click(object sender, RoutedEventArgs e)
         {
             Resultado = true;
-            DialogResult = true;
+            try { DialogResult = true; } catch (InvalidOperationException) { }
             Close();
         }
 
         private void Cancelar_Click(object sender, RoutedEventArgs e)
         {
             Resultado = false;
-            DialogResult = false;
+            try { DialogResult = false; } catch (InvalidOperationException) { }
             Close();
         }
     }

@@ -8,11 +8,13 @@ namespace ROLPAGOS360.Views
     public partial class DashboardView : UserControl
     {
         /// <summary>
-        /// Code-behind only loads the XAML.
+        /// Loads the XAML. The view model's refresh timer runs only while this view is shown.
         /// </summary>
         public DashboardView()
         {
             InitializeComponent();
+            Loaded += (_, _) => (DataContext as ViewModels.DashboardViewModel)?.ReanudarRefresco();
+            Unloaded += (_, _) => (DataContext as ViewModels.DashboardViewModel)?.DetenerRefresco();
         }
     }
 }

@@ -35,7 +35,7 @@ public partial class RegistroContableView : UserControl
         dgAsientos.CommitEdit(DataGridEditingUnit.Cell, true);
         dgAsientos.CommitEdit(DataGridEditingUnit.Row, true);
 
-        if (DataContext is RegistroContableViewModel vm)
+        if (DataContext is RegistroContableViewModel vm && vm.AsientoSeleccionado != null)
         {
             vm.GuardarEdicionAsiento(vm.AsientoSeleccionado);
             MessageBox.Show("Cambio guardado correctamente.", "Registro Contable", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -74,6 +74,22 @@ public class RdepManualTests
     }
 }
 
+public class ControlHorasPantallaTests
+{
+    [Fact]
+    public void UnaHoraEscritaMayorA23NoCuentaComoDias()
+    {
+        var dia = new ROLPAGOS360.ViewModels.DiaSemanaRow(new CultureInfo("es-EC"))
+        {
+            Fecha = new DateTime(2026, 3, 2), Entrada = "8", AlmuerzoSalida = "", AlmuerzoIngreso = "", Salida = "17"
+        };
+        Assert.Equal(9m, dia.HorasTotales);
+
+        dia.Salida = "24"; // no time of day: the day counts nothing
+        Assert.Equal((0m, 0m, 0m), (dia.HorasTotales, dia.HorasSuplementarias, dia.HorasExtraordinarias));
+    }
+}
+
 [Collection("Db")]
 public class HorasDiariasTests
 {
