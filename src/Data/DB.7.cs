@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Windows;
 using ClosedXML.Excel;
 using Microsoft.Data.Sqlite;
@@ -569,6 +570,41 @@ INSERT OR IGNORE INTO Usuarios (Usuario, Contrasena, Rol, EmpresaId, Activo)
 VALUES ('quanotro.admin', '<SUPERADMIN_PASSWORD>', 'superadmin', NULL, 1);
 ";
             cmd.ExecuteNonQuery();
+
+            // The built-in rows above and those of older databases are in plain text: each one is
+            // stored as its hash, read first so that no reader is open while they are updated.
+            var planas = new List<(long Id, string Contrasena)>();
+            cmd.CommandText = "SELECT Id, Contrasena FROM Usuarios WHERE Contrasena NOT LIKE 'PBKDF2$%';";
+            using (var rd = cmd.ExecuteReader())
+                while (rd.Read()) planas.Add((rd.GetInt64(0), rd.GetString(1)));
+
+            cmd.CommandText = "UPDATE Usuarios SET Contrasena = $h WHERE Id = $id;";
+            foreach (var (id, plana) in planas)
+            {
+                cmd.Parameters.Clear();
+                cmd.Parameters.AddWithValue("$h", HashContrasena(plana));
+                cmd.Parameters.AddWithValue("$id", id);
+                cmd.ExecuteNonQuery();
+            }
+        }
+
+        // Contrasena holds "PBKDF2$iterations$salt$hash" (PBKDF2-SHA256, Base64), never the password.
+        private static string HashContrasena(string contrasena)
+        {
+            byte[] sal = RandomNumberGenerator.GetBytes(16);
+            byte[] hash = Rfc2898DeriveBytes.Pbkdf2(contrasena, sal, 100_000, HashAlgorithmName.SHA256, 32);
+            return "PBKDF2$100000$" + Convert.ToBase64String(sal) + "$" + Convert.ToBase64String(hash);
+        }
+
+        private static bool ContrasenaValida(string guardada, string contrasena)
+        {
+            var partes = (guardada ?? "").Split('$');
+            if (partes.Length != 4 || partes[0] != "PBKDF2" || !int.TryParse(partes[1], out int iteraciones))
+                return false;
+
+            byte[] hash = Convert.FromBase64String(partes[3]);
+            return CryptographicOperations.FixedTimeEquals(hash, Rfc2898DeriveBytes.Pbkdf2(
+                contrasena, Convert.FromBase64String(partes[2]), iteraciones, HashAlgorithmName.SHA256, hash.Length));
         }
 
         public static UsuarioSistema? ValidarUsuario(string usuario, string contrasena)
@@ -581,15 +617,13 @@ VALUES ('quanotro.admin', '<SUPERADMIN_PASSWORD>', 'superadmin', NULL, 1);
 SELECT Id, Usuario, Contrasena, Rol, EmpresaId, Activo
 FROM Usuarios
 WHERE LOWER(Usuario) = LOWER(@usuario)
-  AND Contrasena = @contrasena
   AND Activo = 1
 LIMIT 1;
 ";
             cmd.Parameters.AddWithValue("@usuario", (usuario ?? "").Trim());
-            cmd.Parameters.AddWithValue("@contrasena", (contrasena ?? "").Trim());
 
             using var rd = cmd.ExecuteReader();
-            if (!rd.Read())
+            if (!rd.Read() || !ContrasenaValida(rd["Contrasena"]?.ToString() ?? "", (contrasena ?? "").Trim()))
                 return null;
 
             return new UsuarioSistema

@@ -57,6 +57,36 @@ public class InicioDbTests
     }
 
     [Fact]
+    public void ContrasenasSeGuardanComoHashTambienLasDeUnaBaseVieja()
+    {
+        string Guardada(string usuario)
+        {
+            using var cn = Db.GetConnection();
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = "SELECT Contrasena FROM Usuarios WHERE Usuario = $u;";
+            cmd.Parameters.AddWithValue("$u", usuario);
+            return (string)cmd.ExecuteScalar()!;
+        }
+        // A user row as an older database holds it, in plain text.
+        using (var cn = Db.GetConnection())
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = "INSERT OR REPLACE INTO Usuarios (Usuario, Contrasena, Rol, EmpresaId, Activo) VALUES ('contadora', 'Clave-2031', 'admin', 1, 1);";
+            cmd.ExecuteNonQuery();
+        }
+
+        Db.EnsureUsuariosTable();
+
+        Assert.NotEqual("Clave-2031", Guardada("contadora"));
+        Assert.DoesNotContain("<DEMO_PASSWORD>", Guardada("demo"));
+        Assert.NotNull(Db.ValidarUsuario("contadora", " Clave-2031 "));
+        Assert.Null(Db.ValidarUsuario("contadora", "clave-2031"));
+        Assert.NotNull(Db.ValidarUsuario("demo", "<DEMO_PASSWORD>"));
+    }
+
+    [Fact]
     public void CrearEmpresaConBaseCopiaCuentasYSetEmpresaActualQueda()
     {
         Db.SetEmpresaActual(1);
