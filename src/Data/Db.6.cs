@@ -652,6 +652,9 @@ SELECT name, IFNULL(sql,'')
 FROM sqlite_master 
 WHERE type='index' AND tbl_name='RolDetalles' AND IFNULL(sql,'') <> '';";
 
+                    // SQLite drops no index while a statement is reading, so the names are
+                    // collected first and dropped once the reader is closed.
+                    var legacy = new List<string>();
                     using (var rd = idx.ExecuteReader())
                     {
                         while (rd.Read())
@@ -670,16 +673,19 @@ WHERE type='index' AND tbl_name='RolDetalles' AND IFNULL(sql,'') <> '';";
                                 !sql.Contains("RUBROKEY");
 
                             if (looksLegacy)
-                            {
-                                using (var drop = cn.CreateCommand())
-                                {
-                                    // The index name is wrapped in double quotes, with any
-                                    // embedded quote doubled, so names holding quotes or spaces
-                                    // are still dropped correctly.
-                                    drop.CommandText = "DROP INDEX IF EXISTS \"" + name.Replace("\"", "\"\"") + "\";";
-                                    drop.ExecuteNonQuery();
-                                }
-                            }
+                                legacy.Add(name);
+                        }
+                    }
+
+                    foreach (var name in legacy)
+                    {
+                        using (var drop = cn.CreateCommand())
+                        {
+                            // The index name is wrapped in double quotes, with any
+                            // embedded quote doubled, so names holding quotes or spaces
+                            // are still dropped correctly.
+                            drop.CommandText = "DROP INDEX IF EXISTS \"" + name.Replace("\"", "\"\"") + "\";";
+                            drop.ExecuteNonQuery();
                         }
                     }
                 }

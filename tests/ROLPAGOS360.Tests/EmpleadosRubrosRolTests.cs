@@ -102,6 +102,23 @@ public class EmpleadosRubrosRolTests : IDisposable
         Assert.Empty(Db.GetRolDetalles("2031-07"));
     }
 
+    [Fact]
+    public void UnIndiceViejoSinEmpresaNiRubroKeySeBorraYElRolSigueGuardando()
+    {
+        // An older install's index on RolDetalles(Cedula, Periodo, Rubro).
+        using var cn = Db.GetConnection();
+        cn.Open();
+        using var cmd = cn.CreateCommand();
+        cmd.CommandText = "CREATE INDEX IX_RolDetalles_Viejo ON RolDetalles(Cedula, Periodo, Rubro);";
+        cmd.ExecuteNonQuery();
+
+        Db.UpsertRolDetalle(Ced("07"), "2031-09", "BONO ERR", 5m);
+
+        Assert.Equal(5m, Assert.Single(Filas(Ced("07"), "2031-09")).Valor);
+        cmd.CommandText = "SELECT COUNT(1) FROM sqlite_master WHERE name = 'IX_RolDetalles_Viejo';";
+        Assert.Equal(0L, cmd.ExecuteScalar());
+    }
+
     // ===== Préstamos =====
 
     [Fact]
