@@ -31,8 +31,8 @@ namespace ROLPAGOS360.Data
             // WHERE clause uses it. Rows that get the column this way take the value 0.
             AddColumnIfNotExists(cn, "AsientosContables", "EmpresaId", "INTEGER", "0");
 
-            // With no company selected, edits fall back to company 1. IFNULL lets a row with a
-            // NULL EmpresaId match whichever company is in use.
+            // With no company selected, edits fall back to company 1. A shared row (EmpresaId 0
+            // or NULL), which GetAsientos lists for every company, matches whichever is in use.
             int emp = (EmpresaActualId <= 0) ? 1 : EmpresaActualId;
 
             using var cmd = cn.CreateCommand();
@@ -43,7 +43,7 @@ SET
     NombreCuenta = $nombreCuenta,
     Referencia = $referencia
 WHERE Id = $id
-  AND IFNULL(EmpresaId, $emp) = $emp;
+  AND (IFNULL(EmpresaId, 0) = $emp OR IFNULL(EmpresaId, 0) = 0);
 ";
 
             cmd.Parameters.AddWithValue("$id", id);

@@ -343,6 +343,10 @@ WHERE Periodo = $periodo
             bool rolDetallesTieneEmpresa = ColumnExists(cn, "RolDetalles", "EmpresaId");
             bool rolDetallesTieneTipo = ColumnExists(cn, "RolDetalles", "Tipo");
 
+            // The delete and the new rows share one transaction: a check below that throws rolls
+            // the delete back, so the previous entry stays. Commands made on cn join it.
+            using var tx = cn.BeginTransaction();
+
             // Reemplazar solo el ROL del período y de esta empresa
             using (var del = cn.CreateCommand())
             {
@@ -562,7 +566,7 @@ WHERE Periodo = $p
             );
 
             // Any difference left comes from rounding each group separately against the rounded
-            // overall deduction total. The rows are already inserted when this check throws.
+            // overall deduction total. When this check throws, the rows are rolled back.
             decimal dif = Math.Round(totalDebe - totalDescuentosAsiento, 2);
 
             if (dif != 0)
@@ -572,6 +576,7 @@ WHERE Periodo = $p
                 );
             }
 
+            tx.Commit();
             RaiseAsientosChanged();
         }
 
