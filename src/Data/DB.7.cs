@@ -673,9 +673,9 @@ LIMIT 1;
                 // aliases frecuentes
                 if (suf == "COMPANIA" || suf == "COMPAÑIA") suf = "EMPRESA";
 
-                // normalizar a singular en sufijo
+                // normalizar a singular en sufijo: only the last S goes
                 if (suf != "OTROS" && suf.EndsWith("S") && suf.Length > 1)
-                    suf = suf.TrimEnd('S');
+                    suf = suf.Substring(0, suf.Length - 1);
 
                 if (string.IsNullOrWhiteSpace(suf))
                     suf = "OTROS";

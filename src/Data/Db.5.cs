@@ -408,6 +408,12 @@ ORDER BY Id DESC;
                 cuentasPrestamo.Add("PRESTAMOS QUIROGRAFARIOS");
             }
 
+            // The lines below are written under each loan's own type, so the types of all the
+            // employee's loans, closed ones included, are cleared too.
+            cuentasPrestamo.AddRange(GetPrestamosPorCedula(cedula)
+                .Select(p => (p.Tipo ?? "").Trim())
+                .Where(t => t != ""));
+
             // Existing loan lines are removed first so a loan closed or reduced since the last run
             // leaves no stale amount behind. Only the accounts listed here are cleared.
             foreach (var cuenta in cuentasPrestamo)

@@ -102,6 +102,26 @@ public class ProvisionesPrestamosConsultasTests
     }
 
     [Fact]
+    public void AplicarPrestamosAlRolQuitaLaLineaDeUnPrestamoCerrado()
+    {
+        Db.SetEmpresaActual(1);
+        var prestamo = new PrestamoModel { Cedula = "5500000040", Tipo = "QUIROGRAFARIO", Inicio = new DateTime(2024, 1, 10) };
+        prestamo.MontoTotal = prestamo.Saldo = 600m;
+        prestamo.NumCuotas = 12;
+        prestamo.CuotaMensual = 50m;
+        Db.InsertPrestamo(prestamo);
+        List<RolDetalleModel> Filas() => Db.GetRolDetalles("2024-06").Where(d => d.Cedula == "5500000040").ToList();
+
+        Db.AplicarPrestamosARolDetalles("5500000040", "2024-06");
+        Assert.Equal(50m, Assert.Single(Filas()).Valor);
+
+        Db.UpdatePrestamoEstado(Db.GetPrestamosPorCedula("5500000040").Single().Id, "CERRADO");
+        Db.AplicarPrestamosARolDetalles("5500000040", "2024-06");
+
+        Assert.Empty(Filas());
+    }
+
+    [Fact]
     public void GetRolDetallesAnioDevuelveSoloLasFilasDelEmpleadoEnEseAnio()
     {
         Db.SetEmpresaActual(1);
