@@ -29,21 +29,22 @@ namespace ROLPAGOS360.Data
                 var detalles = Db.GetRolDetallesAnio(cedula, anio) ?? new List<RolDetalleModel>();
 
                 // Each Suma matches by substring, so a line label can count under several totals
-                // when it contains more than one pattern.
-                decimal sueldo = Suma(detalles, "SUELDO");
+                // when it contains more than one pattern. SOBRESUELDO lines are other income, not
+                // salary.
+                decimal sueldo = Suma(detalles.Where(d => !kv(d.Rubro).Contains("SOBRESUELDO")).ToList(), "SUELDO");
                 decimal horasExtras = Suma(detalles, "HORAS EXTRAS", "HORAS_50", "HORAS_100");
-                // The short patterns "13" and "14" match any label containing those digits, not
-                // only the bonus names.
-                decimal decimoTercero = Suma(detalles, "DECIMO TERCERO", "DÉCIMO TERCERO", "13");
-                decimal decimoCuarto = Suma(detalles, "DECIMO CUARTO", "DÉCIMO CUARTO", "14");
+                // "13RO" and "14TO" are the short bonus names the rol knows; bare digits would
+                // match any label holding them.
+                decimal decimoTercero = Suma(detalles, "DECIMO TERCERO", "DÉCIMO TERCERO", "13RO");
+                decimal decimoCuarto = Suma(detalles, "DECIMO CUARTO", "DÉCIMO CUARTO", "14TO");
                 decimal otrosIngresos = Suma(detalles, "BONO", "COMISION", "COMISIÓN", "SOBRESUELDO");
                 decimal fondosReserva = Suma(detalles, "FONDOS DE RESERVA", "FONDO RESERVA");
                 decimal utilidades = Suma(detalles, "UTILIDAD", "UTILIDADES");
                 decimal compDigno = Suma(detalles, "SALARIO DIGNO", "COMPENSACION SALARIO DIGNO", "COMPENSACIÓN SALARIO DIGNO");
                 decimal noGravado = Suma(detalles, "NO GRAVADO", "EXENTO");
-                // "IESS" alone also matches any label that merely contains IESS, such as an
-                // employer-contribution line.
-                decimal iessPersonal = Suma(detalles, "IESS PERSONAL", "APORTE PERSONAL", "IESS", "SEGURO SOCIAL");
+                // "IESS" alone also matches an employer-contribution line, so PATRONAL lines are
+                // left out of the personal contribution.
+                decimal iessPersonal = Suma(detalles.Where(d => !kv(d.Rubro).Contains("PATRONAL")).ToList(), "IESS PERSONAL", "APORTE PERSONAL", "IESS", "SEGURO SOCIAL");
                 decimal retencionRenta = Suma(detalles, "IMP. RENTA", "IMPUESTO RENTA", "RETENCION", "RETENCIÓN");
 
                 // Si no hay detalle, usamos fallback simple
@@ -79,8 +80,10 @@ namespace ROLPAGOS360.Data
                     rebaja = GetDecimal(irCalc, "RebajaGastosPersonales", "RebajaPorGastosPersonales", "RebajaAplicada");
                     impuestoNeto = GetDecimal(irCalc, "ImpuestoDespuesRebaja", "ImpuestoRentaDespuesRebaja", "ImpuestoAPagar");
                 }
-                catch
+                catch (Exception ex)
                 {
+                    // A failed calculation stops the export instead of reporting a zero tax.
+                    throw new InvalidOperationException($"No se pudo calcular el impuesto a la renta de {cedula}: {ex.Message}", ex);
                 }
 
                 // Expenses and manual data are looked up by trimmed worker code, not by ID number.
