@@ -24,7 +24,9 @@ public sealed class DbFixture
         catch (FileNotFoundException ex) when (ex.FileName?.StartsWith("PresentationFramework") == true)
         {
             // Db.RefreshEmpleados names MessageBox, so on Linux Initialize builds the whole schema
-            // and then fails to load WPF when it reaches RefreshEmpleados.
+            // and then fails to load WPF when it reaches RefreshEmpleados. The rubros refresh that
+            // follows it is run here, as it also creates RubroCuentas.
+            Db.RefreshRubros();
         }
     }
 }

@@ -70,6 +70,38 @@ public class RegistroContableTests
         var b = Db.GetAsientos(A + "-07", "OTROS").Single();
         Assert.Equal(("110201", "BANCOS", "DESPUES"), (b.Cuenta, b.NombreCuenta, b.Referencia));
         Assert.Equal((a.Id, a.Periodo, a.Fecha, a.Tipo, a.Debe, a.Haber), (b.Id, b.Periodo, b.Fecha, b.Tipo, b.Debe, b.Haber));
+
+        // A row from before AsientosContables had EmpresaId got the column's default 0; the list
+        // shows it to every company, and editing it takes too.
+        using (var cn = Db.GetConnection())
+        {
+            cn.Open();
+            using var cmd = cn.CreateCommand();
+            cmd.CommandText = @"
+INSERT INTO AsientosContables (Periodo, Fecha, Tipo, Cuenta, NombreCuenta, Debe, Haber, Referencia, EmpresaId)
+VALUES ($p, $p, 'OTROS', '110101', 'CAJA', 5, 0, 'ANTES', 0);";
+            cmd.Parameters.AddWithValue("$p", A + "-08");
+            cmd.ExecuteNonQuery();
+        }
+        var c = Db.GetAsientos(A + "-08", "OTROS").Single();
+        Db.UpdateAsientoEditable(c.Id, "110201", "BANCOS", "DESPUES");
+        var d = Db.GetAsientos(A + "-08", "OTROS").Single();
+        Assert.Equal(("110201", "BANCOS", "DESPUES"), (d.Cuenta, d.NombreCuenta, d.Referencia));
+    }
+
+    [Fact]
+    public void GenerarAsientosRolQueFallaDejaElAsientoAnterior()
+    {
+        Db.UpsertRolDetalle("0987004201", A + "-09", "SUELDO ROLLBACK", 800m);
+        Db.GenerarAsientosRol(A + "-09");
+        Assert.Equal(800m, Db.GetAsientos(A + "-09", "ROL").Sum(x => x.Debe));
+
+        // The rol of the period is emptied, so the regeneration finds no details and throws.
+        Db.DeleteRolDetalle("0987004201", A + "-09", "SUELDO ROLLBACK");
+        Assert.ThrowsAny<Exception>(() => Db.GenerarAsientosRol(A + "-09"));
+
+        var rol = Db.GetAsientos(A + "-09", "ROL").ToList();
+        Assert.Equal((800m, 800m), (rol.Sum(x => x.Debe), rol.Sum(x => x.Haber)));
     }
 }
 
