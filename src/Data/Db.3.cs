@@ -463,6 +463,17 @@ ON CONFLICT(EmpresaId, Anio, CodigoTrabajador) DO UPDATE SET
                 foreach (var h in lista)
                     horasTotales += h.HorasExtraordinarias;
             }
+            else if (pct == 25)
+            {
+                // The stored day keeps no night hours, so the Control de horas row works them out
+                // (19:00 to 06:00) from the day's own times, as the screen shows them.
+                foreach (var h in lista)
+                    horasTotales += new ViewModels.DiaSemanaRow(CultureInfo.InvariantCulture)
+                    {
+                        Fecha = h.Fecha, Entrada = h.Entrada ?? "", Salida = h.Salida ?? "",
+                        AlmuerzoSalida = h.AlmuerzoSalida ?? "", AlmuerzoIngreso = h.AlmuerzoIngreso ?? ""
+                    }.HorasNocturnas;
+            }
 
             decimal factor = pct switch
             {

@@ -129,5 +129,7 @@ public class HorasDiariasTests
         // Hourly value 1200 / 240 = 5: 8 h x 5 x 1.5 and 11.5 h x 5 x 2.
         Assert.Equal(60.00m, Db.GetValorHorasExtrasMensual("0907000702", "2026-03", 1200m, "HORAS EXTRAS 50%"));
         Assert.Equal(115.00m, Db.GetValorHorasExtrasMensual("0907000702", "2026-03", 1200m, "HORAS EXTRAS 100%"));
+        // Night hours, 19:00 to 06:00: 2.5 on Monday and 11 past midnight, 13.5 h x 5 x 1.25.
+        Assert.Equal(84.38m, Db.GetValorHorasExtrasMensual("0907000702", "2026-03", 1200m, "RECARGO NOCTURNO 25%"));
     }
 }
