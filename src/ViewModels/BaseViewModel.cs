@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 
 namespace ROLPAGOS360.ViewModels;
@@ -14,6 +15,13 @@ public class BaseViewModel : INotifyPropertyChanged
     {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
     }
+
+    /// <summary>
+    /// Style for the first parse of a typed number: a thousands separator counts only beside a
+    /// decimal one, so a lone "." or "," is left as a decimal point, "9.45" never becoming 945.
+    /// </summary>
+    protected static NumberStyles EstiloNumero(string? texto)
+        => (texto ?? "").Contains('.') && (texto ?? "").Contains(',') ? NumberStyles.Any : NumberStyles.Any & ~NumberStyles.AllowThousands;
 
     public bool IsBusy
     {

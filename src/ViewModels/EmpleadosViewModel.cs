@@ -237,8 +237,7 @@ namespace ROLPAGOS360.ViewModels
             // Tries the current culture first and invariant second, so "1.234,50" and "1234.50"
             // can both parse, depending on the machine culture. The first pass takes a thousands
             // separator only beside a decimal one, so "1500.25" is not read there as 150025.
-            var estilo = (text ?? "").Contains('.') && (text ?? "").Contains(',') ? NumberStyles.Any : NumberStyles.Any & ~NumberStyles.AllowThousands;
-            if (decimal.TryParse(text, estilo, CultureInfo.CurrentCulture, out value))
+            if (decimal.TryParse(text, EstiloNumero(text), CultureInfo.CurrentCulture, out value))
                 return true;
 
             return decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out value);

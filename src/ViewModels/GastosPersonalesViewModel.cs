@@ -683,8 +683,7 @@ namespace ROLPAGOS360.ViewModels
 
             decimal value;
 
-            var estilo = texto.Contains('.') && texto.Contains(',') ? System.Globalization.NumberStyles.Any : System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands;
-            if (decimal.TryParse(texto, estilo, System.Globalization.CultureInfo.InvariantCulture, out value))
+            if (decimal.TryParse(texto, EstiloNumero(texto), System.Globalization.CultureInfo.InvariantCulture, out value))
             {
                 return value;
             }

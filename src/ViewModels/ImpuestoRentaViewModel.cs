@@ -1026,8 +1026,7 @@ private static string[] SplitRows(string raw)
         {
             s = (s ?? "").Trim();
 
-            var estilo = s.Contains('.') && s.Contains(',') ? NumberStyles.Any : NumberStyles.Any & ~NumberStyles.AllowThousands;
-            if (decimal.TryParse(s, estilo, CultureInfo.InvariantCulture, out var a)) return a;
+            if (decimal.TryParse(s, EstiloNumero(s), CultureInfo.InvariantCulture, out var a)) return a;
             if (decimal.TryParse(s, NumberStyles.Any, new CultureInfo("es-EC"), out var b)) return b;
             if (decimal.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out var c)) return c;
 

@@ -254,8 +254,7 @@ namespace ROLPAGOS360.ViewModels
                 .Replace("$", "")
                 .Trim();
 
-            var estilo = s.Contains('.') && s.Contains(',') ? NumberStyles.Any : NumberStyles.Any & ~NumberStyles.AllowThousands;
-            if (decimal.TryParse(s, estilo, CultureInfo.InvariantCulture, out var x))
+            if (decimal.TryParse(s, EstiloNumero(s), CultureInfo.InvariantCulture, out var x))
                 return x;
 
             // The invariant culture is tried first. It takes a comma as a thousands separator only

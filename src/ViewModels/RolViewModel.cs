@@ -621,8 +621,7 @@ namespace ROLPAGOS360.ViewModels
 
             // A thousands separator counts only beside a decimal one, so "9.45" is not 945 on a
             // comma-decimal system.
-            var estilo = (ValorManualTexto ?? "").Contains('.') && (ValorManualTexto ?? "").Contains(',') ? NumberStyles.Any : NumberStyles.Any & ~NumberStyles.AllowThousands;
-            if (!decimal.TryParse(ValorManualTexto, estilo, CultureInfo.CurrentCulture, out decimal valor) &&
+            if (!decimal.TryParse(ValorManualTexto, EstiloNumero(ValorManualTexto), CultureInfo.CurrentCulture, out decimal valor) &&
                 !decimal.TryParse(ValorManualTexto, NumberStyles.Any, CultureInfo.InvariantCulture, out valor))
             {
                 MessageBox.Show("Valor inválido.", "Nómina 360 Pro");

@@ -127,8 +127,7 @@ namespace ROLPAGOS360.ViewModels
                 // The current culture is tried first, then invariant, so both "9,45" and "9.45"
                 // are accepted on a comma-decimal system. The first pass takes a thousands
                 // separator only beside a decimal one, so "9.45" is not read there as 945.
-                var estilo = txt.Contains('.') && txt.Contains(',') ? NumberStyles.Any : NumberStyles.Any & ~NumberStyles.AllowThousands;
-                if (!decimal.TryParse(txt, estilo, CultureInfo.CurrentCulture, out valor))
+                if (!decimal.TryParse(txt, EstiloNumero(txt), CultureInfo.CurrentCulture, out valor))
                 {
                     if (!decimal.TryParse(txt, NumberStyles.Any, CultureInfo.InvariantCulture, out valor))
                     {
