@@ -429,7 +429,7 @@ WHERE Periodo = $p
             // 4.- Aporte Patronal: gasto + patronal por pagar
             // ============================================================
 
-            InsertAsientoME(
+            InsertAsientoEmpresa(
                 cn,
                 empresaId,
                 p,
@@ -453,7 +453,7 @@ WHERE Periodo = $p
                     ? "SUELDOS POR PAGAR"
                     : cfg.NombreSueldosPorPagar.Trim();
 
-                InsertAsientoME(
+                InsertAsientoEmpresa(
                     cn,
                     empresaId,
                     p,
@@ -487,7 +487,7 @@ WHERE Periodo = $p
                 // picks a specific payable.
                 var cuentaD = ResolverCuentaDescuento(d.Rubro, d.Cuenta, d.NombreCuenta);
 
-                InsertAsientoME(
+                InsertAsientoEmpresa(
                     cn,
                     empresaId,
                     p,
@@ -528,7 +528,7 @@ WHERE Periodo = $p
                     ? "APORTE PATRONAL POR PAGAR"
                     : cfg.NombreAportePatronalPorPagar.Trim();
 
-                InsertAsientoME(
+                InsertAsientoEmpresa(
                     cn,
                     empresaId,
                     p,
@@ -541,7 +541,7 @@ WHERE Periodo = $p
                     "APORTE PATRONAL DEL MES " + p
                 );
 
-                InsertAsientoME(
+                InsertAsientoEmpresa(
                     cn,
                     empresaId,
                     p,
@@ -560,19 +560,19 @@ WHERE Periodo = $p
             // 1115.00 on both sides.
             decimal totalDebe = Math.Round(totalIngresos + aporte, 2);
 
-            decimal totalDescuentosAsiento = Math.Round(
+            decimal totalHaber = Math.Round(
                 liquido + descuentosAsiento.Sum(x => x.Monto) + aporte,
                 2
             );
 
             // Any difference left comes from rounding each group separately against the rounded
             // overall deduction total. When this check throws, the rows are rolled back.
-            decimal dif = Math.Round(totalDebe - totalDescuentosAsiento, 2);
+            decimal dif = Math.Round(totalDebe - totalHaber, 2);
 
             if (dif != 0)
             {
                 throw new Exception(
-                    $"El asiento ROL no cuadra. Debe: {totalDebe:N2} | Haber: {totalDescuentosAsiento:N2} | Diferencia: {dif:N2}"
+                    $"El asiento ROL no cuadra. Debe: {totalDebe:N2} | Haber: {totalHaber:N2} | Diferencia: {dif:N2}"
                 );
             }
 
@@ -696,7 +696,7 @@ WHERE d.Periodo = $p
             return r.Contains("APORTE") && r.Contains("PATRONAL");
         }
 
-        private static void InsertAsientoME(
+        private static void InsertAsientoEmpresa(
             SqliteConnection cn,
             int empresaId,
             string periodo,

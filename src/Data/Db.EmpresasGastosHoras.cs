@@ -447,7 +447,7 @@ ON CONFLICT(EmpresaId, Anio, CodigoTrabajador) DO UPDATE SET
                 return 0m;
 
             // valor por hora: sueldoMensual / 240
-            decimal salarioDia = sueldoMensual / 240m;
+            decimal valorHora = sueldoMensual / 240m;
 
             // porcentaje a partir del nombre del rubro
             int pct = DetectarPorcentajeHoras(rubroNombre);
@@ -485,7 +485,7 @@ ON CONFLICT(EmpresaId, Anio, CodigoTrabajador) DO UPDATE SET
 
             // The result is rounded to 2 decimals with the default banker's rounding, so 30.125
             // becomes 30.12.
-            decimal total = horasTotales * salarioDia * factor;
+            decimal total = horasTotales * valorHora * factor;
             return Math.Round(total, 2);
         }
 

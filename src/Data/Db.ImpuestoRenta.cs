@@ -55,34 +55,34 @@ CREATE TABLE IF NOT EXISTS ImpuestoRentaRebajas(
                 // These updates must run before the unique indexes are created. Two rows for the
                 // same year that still shared EmpresaId 0 would make the unique index creation
                 // throw.
-                using (var x1 = cn.CreateCommand())
+                using (var up = cn.CreateCommand())
                 {
-                    x1.CommandText = @"
+                    up.CommandText = @"
 UPDATE ImpuestoRentaParametros
 SET EmpresaId = $emp
 WHERE IFNULL(EmpresaId,0) = 0;";
-                    x1.Parameters.AddWithValue("$emp", EmpresaActualId);
-                    x1.ExecuteNonQuery();
+                    up.Parameters.AddWithValue("$emp", EmpresaActualId);
+                    up.ExecuteNonQuery();
                 }
 
-                using (var x2 = cn.CreateCommand())
+                using (var up = cn.CreateCommand())
                 {
-                    x2.CommandText = @"
+                    up.CommandText = @"
 UPDATE ImpuestoRentaTramos
 SET EmpresaId = $emp
 WHERE IFNULL(EmpresaId,0) = 0;";
-                    x2.Parameters.AddWithValue("$emp", EmpresaActualId);
-                    x2.ExecuteNonQuery();
+                    up.Parameters.AddWithValue("$emp", EmpresaActualId);
+                    up.ExecuteNonQuery();
                 }
 
-                using (var x3 = cn.CreateCommand())
+                using (var up = cn.CreateCommand())
                 {
-                    x3.CommandText = @"
+                    up.CommandText = @"
 UPDATE ImpuestoRentaRebajas
 SET EmpresaId = $emp
 WHERE IFNULL(EmpresaId,0) = 0;";
-                    x3.Parameters.AddWithValue("$emp", EmpresaActualId);
-                    x3.ExecuteNonQuery();
+                    up.Parameters.AddWithValue("$emp", EmpresaActualId);
+                    up.ExecuteNonQuery();
                 }
 
                 // The table was created with Anio alone as its key, which lets one company's year

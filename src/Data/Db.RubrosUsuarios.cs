@@ -460,13 +460,13 @@ ORDER BY h.Cedula, h.Fecha;
             {
                 if (string.IsNullOrWhiteSpace(currentCedula)) return;
 
-                decimal valor_hora = 0m;
+                decimal valorHora = 0m;
                 if (currentSueldo > 0m)
-                    valor_hora = Math.Round(currentSueldo / 240m, 6);
+                    valorHora = Math.Round(currentSueldo / 240m, 6);
 
-                var c25 = Math.Round(sumNoct * valor_hora * 0.25m, 2);
-                var c50 = Math.Round(sumSupl * valor_hora * 1.00m, 2);
-                var c100 = Math.Round(sumExt * valor_hora * 1.00m, 2);
+                var c25 = Math.Round(sumNoct * valorHora * 0.25m, 2);
+                var c50 = Math.Round(sumSupl * valorHora * 1.00m, 2);
+                var c100 = Math.Round(sumExt * valorHora * 1.00m, 2);
 
                 if (RubroExisteEnCatalogo(cn, "HORAS EXTRAS 25%")) UpsertRolDetalle(currentCedula, periodo, "HORAS EXTRAS 25%", c25);
                 if (RubroExisteEnCatalogo(cn, "HORAS EXTRAS 50%")) UpsertRolDetalle(currentCedula, periodo, "HORAS EXTRAS 50%", c50);
@@ -500,10 +500,10 @@ using var rd = cmd.ExecuteReader();
                 var extras = Math.Max(horasDia - jornada, 0m);
 
                 // Primeras 4 horas extra como suplementarias, el resto como extraordinarias
-                var t25 = Math.Min(extras, 4m);
+                var suplementarias = Math.Min(extras, 4m);
                 var resto = Math.Max(extras - 4m, 0m);
 
-                sumSupl += t25;
+                sumSupl += suplementarias;
                 sumExt += resto;
             }
 

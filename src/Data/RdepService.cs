@@ -31,7 +31,7 @@ namespace ROLPAGOS360.Data
                 // Each Suma matches by substring, so a line label can count under several totals
                 // when it contains more than one pattern. SOBRESUELDO lines are other income, not
                 // salary.
-                decimal sueldo = Suma(detalles.Where(d => !kv(d.Rubro).Contains("SOBRESUELDO")).ToList(), "SUELDO");
+                decimal sueldo = Suma(detalles.Where(d => !Normalizar(d.Rubro).Contains("SOBRESUELDO")).ToList(), "SUELDO");
                 decimal horasExtras = Suma(detalles, "HORAS EXTRAS", "HORAS_50", "HORAS_100");
                 // "13RO" and "14TO" are the short bonus names the rol knows; bare digits would
                 // match any label holding them.
@@ -44,7 +44,7 @@ namespace ROLPAGOS360.Data
                 decimal noGravado = Suma(detalles, "NO GRAVADO", "EXENTO");
                 // "IESS" alone also matches an employer-contribution line, so PATRONAL lines are
                 // left out of the personal contribution.
-                decimal iessPersonal = Suma(detalles.Where(d => !kv(d.Rubro).Contains("PATRONAL")).ToList(), "IESS PERSONAL", "APORTE PERSONAL", "IESS", "SEGURO SOCIAL");
+                decimal iessPersonal = Suma(detalles.Where(d => !Normalizar(d.Rubro).Contains("PATRONAL")).ToList(), "IESS PERSONAL", "APORTE PERSONAL", "IESS", "SEGURO SOCIAL");
                 decimal retencionRenta = Suma(detalles, "IMP. RENTA", "IMPUESTO RENTA", "RETENCION", "RETENCIÓN");
 
                 // Si no hay detalle, usamos fallback simple
@@ -197,7 +197,7 @@ namespace ROLPAGOS360.Data
         /// Normalizes labels for comparison: null becomes empty, then the result is trimmed and
         /// upper-cased invariantly.
         /// </summary>
-        internal static string kv(string s) => (s ?? "").Trim().ToUpperInvariant();
+        internal static string Normalizar(string s) => (s ?? "").Trim().ToUpperInvariant();
 
         /// <summary>
         /// Adds up every line whose normalized label contains any pattern; no match gives 0, and
@@ -206,7 +206,7 @@ namespace ROLPAGOS360.Data
         private static decimal Suma(List<RolDetalleModel> detalles, params string[] patrones)
         {
             return detalles
-                .Where(d => patrones.Any(p => kv(d.Rubro).Contains(kv(p))))
+                .Where(d => patrones.Any(p => Normalizar(d.Rubro).Contains(Normalizar(p))))
                 .Sum(d => d.Valor);
         }
     }
