@@ -454,12 +454,12 @@ VALUES($emp, $anio, $c, $n);";
             // Both deductions are a percentage of the same Cfb × canastas amount. With Cfb 800, 7
             // canastas and 20%, the general deduction is 1120. The catastrophic deduction is added
             // only when GetGastosPersonalesCatastrofica is true.
-            decimal rebajaGeneral = param.Cfb * (decimal)nCanastas * (param.RebajaGeneralPct / 100m);
+            decimal rebajaGeneral = param.Cfb * nCanastas * (param.RebajaGeneralPct / 100m);
             decimal rebajaCatastro = 0m;
 
             bool esCatastrofica = GetGastosPersonalesCatastrofica(anio, emp);
             if (esCatastrofica)
-                rebajaCatastro = param.Cfb * (decimal)nCanastas * (param.RebajaCatastroPct / 100m);
+                rebajaCatastro = param.Cfb * nCanastas * (param.RebajaCatastroPct / 100m);
 
             decimal rebajaAplicada = rebajaGeneral + rebajaCatastro;
             rebajaAplicada = System.Math.Round(rebajaAplicada, 2);
@@ -545,8 +545,7 @@ CREATE TABLE IF NOT EXISTS AppSettings(
             using (var cmd = cn.CreateCommand())
             {
                 cmd.CommandText = "SELECT COUNT(1) FROM Empresas;";
-                var x = cmd.ExecuteScalar();
-                int c = Convert.ToInt32(x ?? 0);
+                int c = Convert.ToInt32(cmd.ExecuteScalar() ?? 0);
 
                 // The seed runs only on an empty table, so it is never inserted twice.
                 if (c == 0)

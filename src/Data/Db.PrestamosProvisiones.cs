@@ -127,8 +127,8 @@ namespace ROLPAGOS360.Data
                 // culture first and then the current culture.
                 if (obj is double dbl) return (decimal)dbl;
                 if (obj is float fl) return (decimal)fl;
-                if (obj is long lng) return (decimal)lng;
-                if (obj is int i) return (decimal)i;
+                if (obj is long lng) return lng;
+                if (obj is int i) return i;
 
                 var str = Convert.ToString(obj, CultureInfo.InvariantCulture);
                 // NumberStyles.Any accepts thousands separators, so "1,234.5" parses as 1234.5
