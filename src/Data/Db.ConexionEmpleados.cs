@@ -25,7 +25,7 @@ namespace ROLPAGOS360.Data
             using var cn = GetConnection();
             cn.Open();
 
-            // ✅ multi empresa: asegurar columna (por si es BD vieja)
+            // multi empresa: asegurar columna (por si es BD vieja)
             EnsureMultiEmpresa(cn);
             // This runs on every edit, so an older database without the column gets it before the
             // WHERE clause uses it. Rows that get the column this way take the value 0.
@@ -267,9 +267,9 @@ ALTER TABLE Empleados_new RENAME TO Empleados;
             // Usuarios and the multi-company setup are prepared before the employee tables.
             // Failures in the optional tables below are ignored so startup can go on.
             EnsureUsuariosTable();
-            // ✅ Multi empresa
+            // Multi empresa
             EnsureMultiEmpresa(cn);
-            // ✅ Prestamos / Adelantos / Descuentos (por empleado y por mes)
+            // Prestamos / Adelantos / Descuentos (por empleado y por mes)
             try { EnsurePrestamosTable(); } catch { }
             try { EnsurePrestamosPeriodoColumn(); } catch { }
 
@@ -309,7 +309,7 @@ CREATE TABLE IF NOT EXISTS AsientosContables (
 ";
             cmd.ExecuteNonQuery();
 
-            // ✅ Migraciones seguras (en orden)
+            // Migraciones seguras (en orden)
             try { EnsureEmpleadosHasId(cn); } catch { } // recrea si NO existe Id
             AddColumnIfNotExists(cn, "Empleados", "EmpresaId", "INTEGER", "1");
             AddColumnIfNotExists(cn, "Empleados", "CodigoTrabajador", "TEXT", "''");
@@ -720,7 +720,7 @@ CREATE TABLE IF NOT EXISTS Empresas(
 );";
             cmd.ExecuteNonQuery();
 
-            // ✅ Migración: asegurar columna NombreComercial en DBs viejas
+            // Migración: asegurar columna NombreComercial en DBs viejas
             AddColumnIfNotExists(cn, "Empresas", "NombreComercial", "TEXT", "''");
 
             // insertar empresa default si no existe

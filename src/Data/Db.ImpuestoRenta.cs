@@ -367,7 +367,7 @@ VALUES($emp, $anio, $c, $n);";
             // Aporte empleado 9.45%
             decimal aporteIess = System.Math.Round(totalAnual * 0.0945m, 2);
 
-            // Gastos personales (YA EFECTIVO)
+            // Gastos personales
             decimal gastosPersonalesTotal = GetGastosPersonalesTotal(anio, emp);
 
             int cargas = emp.CargasFamiliares;
@@ -633,14 +633,14 @@ ON CONFLICT(Key) DO UPDATE SET Value = excluded.Value;";
         }
 
         // ============================================================
-        // ROOT FIX: CREAR/ASEGURAR TABLA Prestamos + SOFT UPGRADE
+        // CREAR/ASEGURAR TABLA Prestamos + SOFT UPGRADE
         // ============================================================
         public static void EnsurePrestamosTable()
         {
             using var cn = GetConnection();
             cn.Open();
 
-            // 1) Crear tabla (NUEVO ESQUEMA COMPLETO) si no existe
+            // 1) Crear tabla (esquema completo) si no existe
             using (var cmd = cn.CreateCommand())
             {
                 cmd.CommandText = @"

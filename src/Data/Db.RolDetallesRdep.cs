@@ -463,7 +463,7 @@ WHERE EmpresaId = $emp AND Cedula = $cedula AND Periodo = $periodo AND Rubro = $
 
         public static ObservableCollection<RolDetalleModel> GetRolDetalles(string periodo)
         {
-            // ✅ En la pantalla "Procesos (Procesar Rol)" se requiere 1 fila por CÉDULA + RUBRO.
+            // En la pantalla "Procesos (Procesar Rol)" se requiere 1 fila por CÉDULA + RUBRO.
             // Para evitar inflación por duplicados, se AGRUPA por Cedula+Periodo+Rubro.
             var lista = new ObservableCollection<RolDetalleModel>();
 
@@ -563,7 +563,7 @@ ORDER BY Cedula ASC, Fecha ASC;
                                 AlmuerzoIngreso = rd.IsDBNull(6) ? "" : rd.GetString(6),
                             };
 
-                            // ✅ Asegurar recálculo por día para horas ANTES de sumar al mes.
+                            // Asegurar recálculo por día para horas ANTES de sumar al mes.
                             // Evita casos donde valores viejos/persistidos existen o donde el calculado varía
                             // (p. ej. 8.0 vs 7.8166...) y luego el RP sale inflado.
                             h.Recalcular();
