@@ -844,10 +844,10 @@ namespace ROLPAGOS360.ViewModels
 
             // Descanso de almuerzo (se descuenta SIEMPRE; no es hora laborada)
             var breakDur = TimeSpan.Zero;
-            if (TryParseHora(AlmuerzoSalida, out var as1) && TryParseHora(AlmuerzoIngreso, out var as2))
+            if (TryParseHora(AlmuerzoSalida, out var almSalida) && TryParseHora(AlmuerzoIngreso, out var almIngreso))
             {
-                var s = Fecha.Date.Add(as1);
-                var e = Fecha.Date.Add(as2);
+                var s = Fecha.Date.Add(almSalida);
+                var e = Fecha.Date.Add(almIngreso);
                 // A lunch that crosses midnight is moved onto the next day as well. Both lunch
                 // ends are still anchored to Fecha, so after an overnight shift a lunch taken
                 // after midnight lies outside inicio–fin and is not deducted.
@@ -902,10 +902,10 @@ namespace ROLPAGOS360.ViewModels
             // The lunch's night minutes are removed using the same anchoring as breakDur, and only
             // when breakDur was applied. Otherwise a lunch that was not deducted from the total
             // would still reduce the night hours.
-            if (breakDur > TimeSpan.Zero && TryParseHora(AlmuerzoSalida, out var b1) && TryParseHora(AlmuerzoIngreso, out var b2))
+            if (breakDur > TimeSpan.Zero && TryParseHora(AlmuerzoSalida, out var almSalidaNoct) && TryParseHora(AlmuerzoIngreso, out var almIngresoNoct))
             {
-                var bs = Fecha.Date.Add(b1);
-                var be = Fecha.Date.Add(b2);
+                var bs = Fecha.Date.Add(almSalidaNoct);
+                var be = Fecha.Date.Add(almIngresoNoct);
                 if (be <= bs) be = be.AddDays(1);
 
                 minNoc -= CalcularMinutosNocturnos(bs, be);
@@ -997,23 +997,23 @@ namespace ROLPAGOS360.ViewModels
 
             while (cursor < hasta)
             {
-                var days = cursor.Date;
+                var dia = cursor.Date;
 
                 // bloque nocturno en el mismo día
-                var dayStart = days.Add(NOCHE_INICIO);
-                var dayEnd = days.AddDays(1);
+                var nocheDesde = dia.Add(NOCHE_INICIO);
+                var nocheHasta = dia.AddDays(1);
 
                 // bloque nocturno que cruza medianoche (00:00 - 06:00)
-                var earlyStart = days;
-                var earlyEnd = days.Add(NOCHE_FIN);
+                var madrugadaDesde = dia;
+                var madrugadaHasta = dia.Add(NOCHE_FIN);
 
                 // overlap con rango trabajado
-                minutos += OverlapMinutes(desde, hasta, dayStart, dayEnd);
-                minutos += OverlapMinutes(desde, hasta, earlyStart, earlyEnd);
+                minutos += OverlapMinutes(desde, hasta, nocheDesde, nocheHasta);
+                minutos += OverlapMinutes(desde, hasta, madrugadaDesde, madrugadaHasta);
 
                 // The cursor jumps to the next midnight, so each calendar day is visited only once
                 // even if desde is mid-day.
-                cursor = days.AddDays(1);
+                cursor = dia.AddDays(1);
             }
 
             return minutos;
