@@ -214,11 +214,11 @@ namespace ROLPAGOS360.ViewModels
             CommandManager.InvalidateRequerySuggested();
         }
 
-        private static string K(string? s) => Db.Norm(s);
+        private static string Norm(string? s) => Db.Norm(s);
 
         private static bool EsRubroPrestamo(string? n)
         {
-            var k = K(n);
+            var k = Norm(n);
             // The trailing space is part of the test. "PRESTAMOS" on its own does not count as a
             // loan item, and the prefix length is used to cut the type name.
             return k.StartsWith("PRESTAMOS ");
@@ -226,7 +226,7 @@ namespace ROLPAGOS360.ViewModels
 
         private static bool EsImpRenta(string? n)
         {
-            var k = K(n);
+            var k = Norm(n);
 
             return (k.Contains("IMP") && k.Contains("RENTA")) ||
                    k.Contains("IMPUESTO A LA RENTA");
@@ -234,20 +234,20 @@ namespace ROLPAGOS360.ViewModels
 
         private static bool EsHorasExtras(string? n)
         {
-            var k = K(n);
+            var k = Norm(n);
             return k.Contains("HORAS") &&
                    (k.Contains("EXTRA") || k.Contains("SUPLEMENT"));
         }
 
         private static bool EsSeguroSocial(string? n)
         {
-            var k = K(n);
+            var k = Norm(n);
             return k.Contains("SEGURO SOCIAL") || k == "IESS" || k.Contains("APORTE IESS");
         }
 
         private static bool EsRubroAutomatico(string? n)
         {
-            var k = K(n);
+            var k = Norm(n);
 
             // The same names the rol computes: "DECIMA", "13RO", "14TO" and the singular "FONDO DE
             // RESERVA" too.
@@ -261,7 +261,7 @@ namespace ROLPAGOS360.ViewModels
 
         private static int OrdenDetalle(string? rubroNombre)
         {
-            var n = K(rubroNombre);
+            var n = Norm(rubroNombre);
 
             if (n == "SUELDO MENSUAL")
                 return 0;
@@ -280,7 +280,7 @@ namespace ROLPAGOS360.ViewModels
             RubroSeleccionado != null &&
             RubroSeleccionado.EsVariable &&
             !EsRubroAutomatico(RubroSeleccionado.Nombre ?? "") &&
-            K(RubroSeleccionado.Nombre ?? "") != "SUELDO MENSUAL";
+            Norm(RubroSeleccionado.Nombre ?? "") != "SUELDO MENSUAL";
 
         private bool PuedeAgregar()
         {
@@ -326,7 +326,7 @@ namespace ROLPAGOS360.ViewModels
             foreach (var d in listaBD)
             {
                 var match = Db.Rubros.FirstOrDefault(r =>
-                    K(r.Nombre ?? "") == K(d.Rubro ?? ""));
+                    Norm(r.Nombre ?? "") == Norm(d.Rubro ?? ""));
 
                 if (match != null)
                 {
@@ -384,14 +384,14 @@ namespace ROLPAGOS360.ViewModels
             // earlier. When normalized names repeat, the first stored value wins.
             var enBd = Db.GetRolDetalles(Periodo)
                 .Where(d => d.Cedula == cedula)
-                .GroupBy(x => K(x.Rubro ?? x.RubroNombre ?? ""))
+                .GroupBy(x => Norm(x.Rubro ?? x.RubroNombre ?? ""))
                 .ToDictionary(g => g.Key, g => g.First().Valor);
 
             // Active items only, one per normalized name (the first one wins). Without this, two
             // spellings of the same item would both be written and overwrite each other.
             var rubros = Db.Rubros
                 .Where(r => r.Activo)
-                .GroupBy(r => K(r.Nombre ?? ""))
+                .GroupBy(r => Norm(r.Nombre ?? ""))
                 .Select(g => g.First())
                 .ToList();
 
@@ -410,7 +410,7 @@ namespace ROLPAGOS360.ViewModels
             foreach (var r in rubros)
             {
                 var nombre = r.Nombre ?? "";
-                var norm = K(nombre);
+                var norm = Norm(nombre);
 
                 decimal val = 0;
 
@@ -476,8 +476,8 @@ namespace ROLPAGOS360.ViewModels
                     // A stored income-tax amount, always kept as "IMP. RENTA", takes priority over
                     // the item formula. This keeps the value written by GuardarImpuestoRentaEnRol
                     // when the rows are rebuilt.
-                    val = enBd.TryGetValue(K("IMP. RENTA"), out var ex)
-                          ? ex
+                    val = enBd.TryGetValue(Norm("IMP. RENTA"), out var guardado)
+                          ? guardado
                           : (r.EsPorcentaje ? emp.Sueldo * (r.Valor / 100m) : r.Valor);
                 }
                 else if (EsHorasExtras(nombre))
@@ -486,10 +486,9 @@ namespace ROLPAGOS360.ViewModels
                     // a name containing "125" counts as 25. Each percentage is written at most
                     // once per run.
                     int horasPct = 50;
-                    var normHE = K(nombre);
-                    if (normHE.Contains("25")) horasPct = 25;
-                    else if (normHE.Contains("100")) horasPct = 100;
-                    else if (normHE.Contains("50")) horasPct = 50;
+                    if (norm.Contains("25")) horasPct = 25;
+                    else if (norm.Contains("100")) horasPct = 100;
+                    else if (norm.Contains("50")) horasPct = 50;
 
                     if (seen.Contains(horasPct)) continue;
                     seen.Add(horasPct);
@@ -525,7 +524,7 @@ namespace ROLPAGOS360.ViewModels
             var rubrosPrestamoCanonico = new System.Collections.Generic.HashSet<string>(
                 rubros
                     .Where(r => EsRubroPrestamo(r.Nombre ?? ""))
-                    .Select(r => K(r.Nombre ?? ""))
+                    .Select(r => Norm(r.Nombre ?? ""))
             );
 
             var prestamosActuales = Db.GetRolDetalles(Periodo)
@@ -539,7 +538,7 @@ namespace ROLPAGOS360.ViewModels
                 if (!EsRubroPrestamo(nombreActual))
                     continue;
 
-                var canonico = K(nombreActual);
+                var canonico = Norm(nombreActual);
 
                 if (!rubrosPrestamoCanonico.Contains(canonico))
                     Db.DeleteRolDetalle(cedula, Periodo, nombreActual);
@@ -564,7 +563,7 @@ namespace ROLPAGOS360.ViewModels
                 return;
             }
 
-            if (K(nombreCanonico).StartsWith("PRESTAMOS "))
+            if (Norm(nombreCanonico).StartsWith("PRESTAMOS "))
             {
                 Db.DeleteRolDetalle(cedula, periodo, "PRESTAMOS COMPANIA");
                 Db.DeleteRolDetalle(cedula, periodo, "PRESTAMOS COMPAÑIA");
@@ -755,7 +754,7 @@ namespace ROLPAGOS360.ViewModels
 
             try
             {
-                // 1) Generar/completar el rol general para todos los empleados del período seleccionado
+                // Generar/completar el rol general para todos los empleados del período seleccionado
                 ProcesarEmpleadosParaPeriodo();
 
                 // The flag is set before the accounting entry is created. If that step fails,
@@ -767,7 +766,7 @@ namespace ROLPAGOS360.ViewModels
                 CargarDetalles();
                 CommandManager.InvalidateRequerySuggested();
 
-                // 3) Con el rol ya generado, generamos automáticamente el asiento contable general
+                // Con el rol ya generado, generamos automáticamente el asiento contable general
                 Db.GenerarAsientosRol(Periodo);
 
                 MessageBox.Show(
@@ -776,7 +775,7 @@ namespace ROLPAGOS360.ViewModels
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
 
-                // 4) Cambiamos a la pestaña Registro Contable para revisar el asiento
+                // Cambiamos a la pestaña Registro Contable para revisar el asiento
                 OnAbrirRegistroContable?.Invoke();
             }
             catch (Exception ex)
