@@ -281,9 +281,9 @@ namespace ROLPAGOS360.ViewModels
 
                 int anio = ParseIntSafe(Anio, DateTime.Today.Year);
 
-                string templatesPath = ResolveTemplate107Path();
+                string rutaPlantilla = ResolveTemplate107Path();
 
-                if (string.IsNullOrWhiteSpace(templatesPath) || !File.Exists(templatesPath))
+                if (string.IsNullOrWhiteSpace(rutaPlantilla) || !File.Exists(rutaPlantilla))
                 {
                     MensajeEstado = "No se encontró la plantilla Formulario107.xlsx en la carpeta Templates.";
                     return;
@@ -317,7 +317,7 @@ namespace ROLPAGOS360.ViewModels
 
                 // The template is opened read-only into memory and the copy is saved with SaveAs,
                 // so the template file itself is never modified.
-                using var wb = new XLWorkbook(templatesPath);
+                using var wb = new XLWorkbook(rutaPlantilla);
                 var ws = wb.Worksheets.First();
 
                 DateTime hoy = DateTime.Today;
@@ -332,11 +332,11 @@ namespace ROLPAGOS360.ViewModels
                 decimal gpVestimenta = ParseDec(Vestimenta);
                 // As in the estimate shown on screen, the expenses include Turismo and are capped
                 // at the limit RefrescarAuto worked out.
-                decimal rebajaAplicada = Math.Min(GetTotalGp(), _limiteFinalGp);
+                decimal gpValida = Math.Min(GetTotalGp(), _limiteFinalGp);
 
                 // This value is written to V32. It subtracts the capped expenses and is floored at
                 // zero.
-                decimal impuestoRentaAnual = Math.Max(0, ingresoAnual - iessAnual - rebajaAplicada);
+                decimal baseImponibleGravada = Math.Max(0, ingresoAnual - iessAnual - gpValida);
 
                 // Causado and APagar come from the data layer's calculation for the employee, not
                 // from the local figures above.
@@ -385,7 +385,7 @@ namespace ROLPAGOS360.ViewModels
                 ws.Cell("V29").Value = 0;
                 ws.Cell("V30").Value = 0;
                 ws.Cell("V31").Value = 0;
-                ws.Cell("V32").Value = (double)impuestoRentaAnual;
+                ws.Cell("V32").Value = (double)baseImponibleGravada;
 
                 ws.Cell("V33").Value = (double)impuestoCalculado.ImpuestoCausado;
                 ws.Cell("V34").Value = 0;
