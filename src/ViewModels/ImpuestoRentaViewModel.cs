@@ -263,16 +263,12 @@ namespace ROLPAGOS360.ViewModels
             NormalizarRebajasConPlantilla(anio);
 
             // Unparseable text is saved as 0 and is not rejected.
-            decimal cfbV = ParseDecimalSafe(CfbTexto);
-            decimal genV = ParseDecimalSafe(RebajaGeneralTexto);
-            decimal catV = ParseDecimalSafe(RebajaCatastroTexto);
-
             var p = new ImpuestoRentaParametroModel
             {
                 Anio = anio,
-                Cfb = cfbV,
-                RebajaGeneralPct = genV,
-                RebajaCatastroPct = catV
+                Cfb = ParseDecimalSafe(CfbTexto),
+                RebajaGeneralPct = ParseDecimalSafe(RebajaGeneralTexto),
+                RebajaCatastroPct = ParseDecimalSafe(RebajaCatastroTexto)
             };
             Db.SaveImpuestoRentaParametros(p);
 
