@@ -55,7 +55,7 @@ namespace ROLPAGOS360.ViewModels
             }
         }
 
-        // ✅ GUARDA EL USUARIO VALIDADO (ADMIN o VISUALIZACION)
+        // Guarda el usuario validado (ADMIN o VISUALIZACION)
         public ROLPAGOS360.Data.Db.UsuarioSistema? UsuarioSistemaActual { get; private set; }
 
         /// <summary>
@@ -168,10 +168,10 @@ namespace ROLPAGOS360.ViewModels
                     return;
                 }
 
-                // ✅ valida contra la tabla Usuarios y retorna rol/estado
-                var userObj = Db.ValidarUsuario(usuario, pass);
+                // Valida contra la tabla Usuarios y retorna rol/estado
+                var usuarioValidado = Db.ValidarUsuario(usuario, pass);
 
-                if (userObj == null)
+                if (usuarioValidado == null)
                 {
                     Mensaje = "Usuario o contraseña incorrectos.";
                     MessageBox.Show(
@@ -183,11 +183,11 @@ namespace ROLPAGOS360.ViewModels
                     return;
                 }
 
-                // ✅ Guarda para permisos del MainWindow (ADMIN vs VISUALIZACION)
-                UsuarioSistemaActual = userObj;
+                // Guarda para permisos del MainWindow (ADMIN vs VISUALIZACION)
+                UsuarioSistemaActual = usuarioValidado;
 
                 // Deja mostrado el usuario logeado (limpio)
-                Usuario = userObj.Usuario;
+                Usuario = usuarioValidado.Usuario;
 
                 LoginExitoso = true;
                 Mensaje = "Acceso correcto";
