@@ -106,7 +106,7 @@ namespace ROLPAGOS360.ViewModels
             }
         }
 
-        // ✅ periodo final: YYYY-MM (como se guarda en SQLite)
+        // Periodo final: YYYY-MM (como se guarda en SQLite)
         public string Periodo
         {
             get
@@ -150,7 +150,7 @@ namespace ROLPAGOS360.ViewModels
             Db.RefreshEmpleados();
             Db.RefreshRubros();
             OnPropertyChanged(nameof(Empleados));
-            // ✅ defaults
+            // Defaults
             MesSeleccionado = Meses.First(m => m.Numero == DateTime.Today.Month);
             Anio = DateTime.Today.Year;
 
@@ -231,7 +231,7 @@ namespace ROLPAGOS360.ViewModels
                 || EsRubroPrestamo(n);
         }
 
-        // ✅ Fuerza descuento SIEMPRE (Préstamos + IMP. RENTA)
+        // Fuerza descuento SIEMPRE (Préstamos + IMP. RENTA)
         private static bool ForzarDescuento(string concepto)
         {
             return EsRubroPrestamo(concepto) || EsRubroImpuestoRenta(concepto);
@@ -259,7 +259,7 @@ namespace ROLPAGOS360.ViewModels
         private bool AplicaFondosReserva(EmpleadoModel e)
             => e != null && e.CumpleUnAnio && e.MensualizaFondosReserva == 1;
 
-        // ✅ Sueldo al inicio; IMP.RENTA al final; préstamos y demás en medio
+        // Sueldo al inicio; IMP.RENTA al final; préstamos y demás en medio
         private static int GetOrdenConcepto(string concepto)
         {
             var n = NormalizeKey(concepto);
@@ -340,12 +340,12 @@ namespace ROLPAGOS360.ViewModels
                     }
                     else if (EsRubroImpuestoRenta(nombre))
                     {
-                        // ✅ IR ANUAL CALCULADO (prorrateado) → se descuenta como parte del rol
+                        // IR ANUAL CALCULADO (prorrateado) → se descuenta como parte del rol
                         valorCalculado = Db.GetRetencionMensualIR(cedula, Anio);
                     }
                     else if (EsRubroPrestamo(nombre))
                     {
-                        // ✅ leer desde vigentes COBRANZAS
+                        // Leer desde vigentes COBRANZAS
                         var tipo = nk.Substring("PRESTAMOS ".Length).Trim();
 
                         // mapeo a las claves de GetDescuentoPrestamosMensualPorTipo (COMPAÑIA va en EMPRESA)
@@ -426,7 +426,7 @@ namespace ROLPAGOS360.ViewModels
                 TotalIngresos = Math.Round(Detalles.Sum(x => x.Ingreso), 2);
                 TotalEgresos = Math.Round(Detalles.Sum(x => x.Egreso), 2);
 
-                // ✅ IR para mostrar arriba (ya viene calculado y guardado)
+                // IR para mostrar arriba (ya viene calculado y guardado)
                 var irKey = NormalizeKey("IMP. RENTA");
                 if (!dicGuardado.TryGetValue(irKey, out var irVal))
                     dicGuardado.TryGetValue(NormalizeKey("IMP RENTA"), out irVal);
@@ -527,7 +527,7 @@ namespace ROLPAGOS360.ViewModels
                     ) ?? EmpleadoSeleccionado;
                 }
 
-                // 🔥 3) Regenerar (clave para que cambie el empleado)
+                // 3) Regenerar (clave para que cambie el empleado)
                 Generar();
             }
             catch
