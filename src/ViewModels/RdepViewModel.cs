@@ -269,16 +269,16 @@ namespace ROLPAGOS360.ViewModels
         {
             if (EmpleadoSeleccionado == null) return;
 
-            var a = Db.GetRdepManual(ParseIntSafe(Anio), EmpleadoSeleccionado.CodigoTrabajador);
+            var manual = Db.GetRdepManual(ParseIntSafe(Anio), EmpleadoSeleccionado.CodigoTrabajador);
 
             // The stored values are shown in the invariant format, the first one ParseDecimalSafe
             // tries, so an untouched 1500.25 is saved back as 1500.25 under es-EC too.
-            SistemaSalarioNetoTexto = a.SistemaSalarioNeto.ToString();
-            IngresosOtrosEmpleadoresTexto = a.IngresosOtrosEmpleadores.ToString(CultureInfo.InvariantCulture);
-            AporteIessOtrosEmpleadoresTexto = a.AporteIessOtrosEmpleadores.ToString(CultureInfo.InvariantCulture);
-            ImpuestoRetenidoAsumidoOtrosEmpleadoresTexto = a.ImpuestoRetenidoAsumidoOtrosEmpleadores.ToString(CultureInfo.InvariantCulture);
-            ExoneracionDiscapacidadTexto = a.ExoneracionDiscapacidad.ToString(CultureInfo.InvariantCulture);
-            ExoneracionTerceraEdadTexto = a.ExoneracionTerceraEdad.ToString(CultureInfo.InvariantCulture);
+            SistemaSalarioNetoTexto = manual.SistemaSalarioNeto.ToString();
+            IngresosOtrosEmpleadoresTexto = manual.IngresosOtrosEmpleadores.ToString(CultureInfo.InvariantCulture);
+            AporteIessOtrosEmpleadoresTexto = manual.AporteIessOtrosEmpleadores.ToString(CultureInfo.InvariantCulture);
+            ImpuestoRetenidoAsumidoOtrosEmpleadoresTexto = manual.ImpuestoRetenidoAsumidoOtrosEmpleadores.ToString(CultureInfo.InvariantCulture);
+            ExoneracionDiscapacidadTexto = manual.ExoneracionDiscapacidad.ToString(CultureInfo.InvariantCulture);
+            ExoneracionTerceraEdadTexto = manual.ExoneracionTerceraEdad.ToString(CultureInfo.InvariantCulture);
         }
 
         private void LimpiarManual()
@@ -302,7 +302,7 @@ namespace ROLPAGOS360.ViewModels
 
             var anio = ParseIntSafe(Anio);
 
-            var m = new RdepManualModel
+            var manual = new RdepManualModel
             {
                 Anio = anio,
                 CodigoTrabajador = EmpleadoSeleccionado.CodigoTrabajador,
@@ -314,7 +314,7 @@ namespace ROLPAGOS360.ViewModels
                 ExoneracionTerceraEdad = ParseDecimalSafe(ExoneracionTerceraEdadTexto)
             };
 
-            Db.SaveRdepManual(m);
+            Db.SaveRdepManual(manual);
 
             // The annual details may depend on these manual values, so the cache is dropped to
             // stop GenerarXml from reusing figures computed before the save.
