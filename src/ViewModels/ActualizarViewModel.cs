@@ -154,7 +154,7 @@ namespace ROLPAGOS360.ViewModels
                 EstadoActualizacion = "Error de conexión";
                 Mensaje = "No se pudo conectar con el servidor de actualizaciones.\n\n" +
                           "Verifica que exista este archivo:\n" +
-                          "https://updates.example/nomina360/updates/version.json\n\n" +
+                          VersionJsonUrl + "\n\n" +
                           ex.Message;
 
                 AgregarHistorial("--", "Error", "No se pudo consultar el servidor de actualizaciones.");
