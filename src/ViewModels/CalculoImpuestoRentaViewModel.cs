@@ -135,15 +135,15 @@ namespace ROLPAGOS360.ViewModels
                     ws.Cell(r, 2).Value = e.Cedula;
                     ws.Cell(r, 3).Value = e.NombreCompleto;
                     ws.Cell(r, 4).Value = Anio;
-                    ws.Cell(r, 5).Value = (double)res.SueldoAnual;
-                    ws.Cell(r, 6).Value = (double)res.GastosPersonalesTotal;
+                    ws.Cell(r, 5).Value = res.SueldoAnual;
+                    ws.Cell(r, 6).Value = res.GastosPersonalesTotal;
                     ws.Cell(r, 7).Value = res.CargasFamiliares;
-                    ws.Cell(r, 8).Value = (double)res.BaseImponible;
+                    ws.Cell(r, 8).Value = res.BaseImponible;
                     ws.Cell(r, 9).Value = res.TramoUsado;
-                    ws.Cell(r, 10).Value = (double)res.ImpuestoCausado;
-                    ws.Cell(r, 11).Value = (double)res.RebajaAplicada;
-                    ws.Cell(r, 12).Value = (double)res.ImpuestoAPagar;
-                    ws.Cell(r, 13).Value = (double)Db.GetRetencionMensualIR(e.Cedula, Anio);
+                    ws.Cell(r, 10).Value = res.ImpuestoCausado;
+                    ws.Cell(r, 11).Value = res.RebajaAplicada;
+                    ws.Cell(r, 12).Value = res.ImpuestoAPagar;
+                    ws.Cell(r, 13).Value = Db.GetRetencionMensualIR(e.Cedula, Anio);
                     r++;
                 }
 
