@@ -310,10 +310,10 @@ namespace ROLPAGOS360.ViewModels
 
             // The query receives only the two-digit month plus the year, e.g. "03", and the
             // minimum wage as invariant text with two decimals, e.g. 482 gives "482.00".
-            string periodo = MesSeleccionado.Numero.ToString("D2");
+            string mes = MesSeleccionado.Numero.ToString("D2");
             string sbuStr = SBU.ToString("0.00", CultureInfo.InvariantCulture);
 
-            var data = Db.GetProvisiones(periodo, Anio, sbuStr);
+            var data = Db.GetProvisiones(mes, Anio, sbuStr);
 
             foreach (var d in data)
                 Provisiones.Add(d);
