@@ -117,13 +117,12 @@ namespace ROLPAGOS360.Services
                 gfx.DrawString(text ?? "", f, PdfSharp.Drawing.XBrushes.Black, new PdfSharp.Drawing.XPoint(x, yy));
             }
 
-            // The text is right-aligned inside a box that starts at the x passed as "right" and is
-            // "width" wide. Its top sits 10 points above yy so it lines up with DrawText baselines
-            // at the same yy.
-            void DrawRight(string text, double right, double yy, double width, PdfSharp.Drawing.XFont f)
+            // The text is right-aligned inside a box that starts at x and is "width" wide. Its top
+            // sits 10 points above yy so it lines up with DrawText baselines at the same yy.
+            void DrawRight(string text, double x, double yy, double width, PdfSharp.Drawing.XFont f)
             {
                 gfx.DrawString(text ?? "", f, PdfSharp.Drawing.XBrushes.Black,
-                    new PdfSharp.Drawing.XRect(right, yy - 10, width, 14),
+                    new PdfSharp.Drawing.XRect(x, yy - 10, width, 14),
                     PdfSharp.Drawing.XStringFormats.TopRight);
             }
 
@@ -218,9 +217,7 @@ namespace ROLPAGOS360.Services
             // already set when declared.
             y = 42;
             // PDF (standalone, no HTML)
-            string empresa = GetProp(emp, "NombreCompleto", "Nombre", "Empleado", "Nombres");
-            // The empresa variable holds the employee's name, read from the employee object. The
-            // company name comes from empresaNombre instead.
+            string nombre = GetProp(emp, "NombreCompleto", "Nombre", "Empleado", "Nombres");
             string cedula = GetProp(emp, "Cedula", "Identificacion", "Ruc");
             string departamento = GetProp(emp, "Departamento", "Departam", "Area");
             string cargo = GetProp(emp, "Cargo", "Puesto");
@@ -242,19 +239,19 @@ namespace ROLPAGOS360.Services
             double leftLabel = margin + 25;
             // The grid has two columns: labels at margin+25 and margin+335, with each value placed
             // 90 points to the right of its label.
-            double leftValue = margin + 335;
+            double rightLabel = margin + 335;
             double gap = 90;
 
-            DrawText("NOMBRE:", leftLabel, y, fontBold); DrawText(empresa, leftLabel + gap, y, font);
-            DrawText("CÉDULA:", leftValue, y, fontBold); DrawText(cedula, leftValue + gap, y, font);
+            DrawText("NOMBRE:", leftLabel, y, fontBold); DrawText(nombre, leftLabel + gap, y, font);
+            DrawText("CÉDULA:", rightLabel, y, fontBold); DrawText(cedula, rightLabel + gap, y, font);
             y += 16;
 
             DrawText("DEPARTAM:", leftLabel, y, fontBold); DrawText(departamento, leftLabel + gap, y, font);
-            DrawText("PERÍODO:", leftValue, y, fontBold); DrawText(periodo ?? "", leftValue + gap, y, font);
+            DrawText("PERÍODO:", rightLabel, y, fontBold); DrawText(periodo ?? "", rightLabel + gap, y, font);
             y += 16;
 
             DrawText("CARGO:", leftLabel, y, fontBold); DrawText(cargo, leftLabel + gap, y, font);
-            DrawText("COD. EMPL.:", leftValue, y, fontBold); DrawText(codigo, leftValue + gap, y, font);
+            DrawText("COD. EMPL.:", rightLabel, y, fontBold); DrawText(codigo, rightLabel + gap, y, font);
             y += 16;
 
             DateTime fechaPago;
@@ -273,16 +270,16 @@ namespace ROLPAGOS360.Services
             DrawText("FECHA PAGO:", leftLabel, y, fontBold);
             DrawText(fechaPago.ToString("dd 'de' MMMM 'de' yyyy", new CultureInfo("es-EC")), leftLabel + gap, y, font);
 
-            DrawText("FORMA PAGO:", leftValue, y, fontBold);
-            DrawText(formaPagoReporte, leftValue + gap, y, font);
+            DrawText("FORMA PAGO:", rightLabel, y, fontBold);
+            DrawText(formaPagoReporte, rightLabel + gap, y, font);
             y += 16;
 
-            DrawText("SALARIO:", leftValue, y, fontBold);
-            DrawText(salario, leftValue + gap, y, font);
+            DrawText("SALARIO:", rightLabel, y, fontBold);
+            DrawText(salario, rightLabel + gap, y, font);
             y += 26;
 
-            var sqlIngresos = new List<object>();
-            var sqlDescuentos = new List<object>();
+            var filasIngresos = new List<object>();
+            var filasDescuentos = new List<object>();
 
             foreach (var item in items)
             {
@@ -296,13 +293,13 @@ namespace ROLPAGOS360.Services
                 // With incluirCeros on, a zero row goes to the section its Tipo names, as in the
                 // HTML export.
                 bool esTipoIngreso = GetProp(item, "Tipo").Trim().ToUpperInvariant() == "INGRESO";
-                if (ingreso != 0 || (incluirCeros && descuento == 0 && esTipoIngreso)) sqlIngresos.Add(item);
-                if (descuento != 0 || (incluirCeros && ingreso == 0 && !esTipoIngreso)) sqlDescuentos.Add(item);
+                if (ingreso != 0 || (incluirCeros && descuento == 0 && esTipoIngreso)) filasIngresos.Add(item);
+                if (descuento != 0 || (incluirCeros && ingreso == 0 && !esTipoIngreso)) filasDescuentos.Add(item);
             }
 
-            DrawSection("INGRESOS", sqlIngresos, true);
+            DrawSection("INGRESOS", filasIngresos, true);
             y += 18;
-            DrawSection("DESCUENTOS", sqlDescuentos, false);
+            DrawSection("DESCUENTOS", filasDescuentos, false);
 
             y += 10;
             double totalDescW = contentWidth - 150;
