@@ -14,7 +14,7 @@ namespace ROLPAGOS360.Models
         public string Ruc { get; set; } = "";
         public string Direccion { get; set; } = "";
 
-        // ✅ Compatibilidad: código viejo usa Nombre
+        // Compatibilidad: código viejo usa Nombre
         public string Nombre
         {
             // Prefers the trade name and falls back to the legal name, both trimmed.
