@@ -367,7 +367,7 @@ namespace ROLPAGOS360.ViewModels
 
                 // Cells in column V are filled with numbers so Excel treats them as numeric. Zeros
                 // overwrite any template content for lines this screen does not compute.
-                ws.Cell("V14").Value = (double)ingresoAnual;
+                ws.Cell("V14").Value = ingresoAnual;
                 ws.Cell("V15").Value = 0;
                 ws.Cell("V16").Value = 0;
                 ws.Cell("V17").Value = 0;
@@ -375,23 +375,23 @@ namespace ROLPAGOS360.ViewModels
                 ws.Cell("V19").Value = 0;
                 ws.Cell("V20").Value = 0;
 
-                ws.Cell("V22").Value = (double)iessAnual;
+                ws.Cell("V22").Value = iessAnual;
                 ws.Cell("V23").Value = 0;
-                ws.Cell("V24").Value = (double)gpVivienda;
-                ws.Cell("V25").Value = (double)gpSalud;
-                ws.Cell("V26").Value = (double)gpEducacion;
-                ws.Cell("V27").Value = (double)gpAlimentacion;
-                ws.Cell("V28").Value = (double)gpVestimenta;
+                ws.Cell("V24").Value = gpVivienda;
+                ws.Cell("V25").Value = gpSalud;
+                ws.Cell("V26").Value = gpEducacion;
+                ws.Cell("V27").Value = gpAlimentacion;
+                ws.Cell("V28").Value = gpVestimenta;
                 ws.Cell("V29").Value = 0;
                 ws.Cell("V30").Value = 0;
                 ws.Cell("V31").Value = 0;
-                ws.Cell("V32").Value = (double)baseImponibleGravada;
+                ws.Cell("V32").Value = baseImponibleGravada;
 
-                ws.Cell("V33").Value = (double)impuestoCalculado.ImpuestoCausado;
+                ws.Cell("V33").Value = impuestoCalculado.ImpuestoCausado;
                 ws.Cell("V34").Value = 0;
                 ws.Cell("V35").Value = 0;
-                ws.Cell("V36").Value = (double)impuestoCalculado.ImpuestoAPagar;
-                ws.Cell("V37").Value = (double)ingresoAnual;
+                ws.Cell("V36").Value = impuestoCalculado.ImpuestoAPagar;
+                ws.Cell("V37").Value = ingresoAnual;
 
                 string rutaFinal = EnsureXlsxExtension(dlg.FileName);
 

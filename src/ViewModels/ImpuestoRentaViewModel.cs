@@ -518,12 +518,12 @@ namespace ROLPAGOS360.ViewModels
                 int r = 2;
                 foreach (var t in Tramos.OrderBy(x => x.FraccionBasica))
                 {
-                    ws.Cell(r, 1).Value = (double)t.FraccionBasica;
+                    ws.Cell(r, 1).Value = t.FraccionBasica;
                     // The Excel export writes the open top bracket as the number 0, not as "en
                     // adelante". Both forms come back as 0 when the file is imported again.
-                    ws.Cell(r, 2).Value = (double)t.ExcesoHasta;
-                    ws.Cell(r, 3).Value = (double)t.ImpuestoFraccionBasica;
-                    ws.Cell(r, 4).Value = (double)t.PorcentajeExcedente;
+                    ws.Cell(r, 2).Value = t.ExcesoHasta;
+                    ws.Cell(r, 3).Value = t.ImpuestoFraccionBasica;
+                    ws.Cell(r, 4).Value = t.PorcentajeExcedente;
                     r++;
                 }
 
